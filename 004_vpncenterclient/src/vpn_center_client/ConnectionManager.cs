@@ -1,0 +1,51 @@
+using it.dratefen.discovery;
+using it.dratefen.logger;
+using it.dratefen.utility;
+using System;
+using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
+using vpn_center_client.Properties;
+using it.dratefen.vpnbox.api;
+
+namespace vpn_center_client
+{
+    class ConnectionManager : it.dratefen.vpnbox.api.ConnectionManager
+    {
+        public static Discovery Discovery = null;
+        public static Main Main = null;
+
+        public static String Version
+        {
+            get
+            {
+                System.Version version = Assembly.GetExecutingAssembly().GetName().Version;
+                return string.Format("{0}.{1}.{2}.{3}", version.Major, version.Minor, version.Build, version.Revision);
+            }
+        }
+
+        public override void ShowWaiter()
+        {
+            Main.ShowStatus(null);
+        }
+
+        public override void HideWaiter()
+        {
+            Main.HideStatus();
+        }
+
+        public static void ShowTry()
+        {
+            Main.ShowTry();
+        }
+
+        public static void HideTry()
+        {
+            Main.HideTry();
+        }
+
+        public static void MessageTry(String message, int timeout = 5000)
+        {
+            Main.MessageTry(message, timeout);
+        }
+    }
+}

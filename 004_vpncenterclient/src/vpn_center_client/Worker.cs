@@ -1,0 +1,28 @@
+using System.ComponentModel;
+
+using it.dratefen.utility;
+
+namespace vpn_center_client
+{
+	class Worker : HelperWorker
+	{
+		public Worker(DoWorkEventHandler DoFunction, ProgressChangedEventHandler UpdateFunction, 
+			RunWorkerCompletedEventHandler CompeteFunction, bool useUI = true) : 
+            base(DoFunction, UpdateFunction, CompeteFunction, useUI)
+        {
+        }
+
+		/// <summary>
+		/// Each call creates a fresh ConnectionManager, so no instance is kept between show and
+		/// hide.
+		/// </summary>
+		public override void ShowWaiter()
+		{
+			new ConnectionManager().ShowWaiter();
+		}
+		public override void HideWaiter()
+		{
+			new ConnectionManager().HideWaiter();
+		}
+	}
+}
