@@ -1,4 +1,3 @@
-using it.dratefen.discovery;
 using it.dratefen.logger;
 using it.dratefen.utility;
 using System;
@@ -11,7 +10,6 @@ namespace vpn_center_client
 {
     class ConnectionManager : it.dratefen.vpnbox.api.ConnectionManager
     {
-        public static Discovery Discovery = null;
         public static Main Main = null;
 
         public static String Version

@@ -1,7 +1,6 @@
 using it.dratefen.updater;
 using it.dratefen.utility;
 using it.dratefen.vpnbox.api;
-using DratefenUtility.collections;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;

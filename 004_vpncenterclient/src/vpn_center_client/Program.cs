@@ -32,6 +32,7 @@ namespace vpn_center_client
 
 			it.dratefen.simpleworkspace.Workspace.Configure(WorkspaceDirectory.ApplicationData, @"Dratefen\VPN Box 2\", "SENECAVPNBOX", 100, "Workspace.xml");
 			vpnbox_workspace.Workspace.SetCulture();
+			Directory.CreateDirectory(vpnbox_workspace.Workspace.DocumentsFolder);
 
 			try
 			{
@@ -137,6 +138,10 @@ namespace vpn_center_client
 
 		private static PipeSecurity CreatePipeSecurity()
 		{
+			// Where the runtime has no Windows identities (Mono) the pipe keeps the system's own access
+			// rules.
+			if (Type.GetType("Mono.Runtime") != null)
+				return null;
 			PipeSecurity pipeSecurity = new PipeSecurity();
 			using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
 			{

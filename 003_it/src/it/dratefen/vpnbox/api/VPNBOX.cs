@@ -7,7 +7,6 @@ using Newtonsoft.Json;
 using it.dratefen.logger;
 using it.dratefen.utility;
 using Newtonsoft.Json.Linq;
-using DratefenUtility;
 
 namespace it.dratefen.vpnbox.api
 {

@@ -52,7 +52,7 @@ namespace it.dratefen.vpnbox.api
             if (parameters != null)
                 jsonData = JsonConvert.SerializeObject(parameters);
 
-            if (method == API_METHOD.LOGIN)
+            if (method == API_METHOD.CLIENT_SERVICE)
                 return http(serveraddr + "client/service" + methodparams, "GET", jsonData);
             else if (method == API_METHOD.CLIENT_MODE)
                 return http(serveraddr + "client/mode" + methodparams, "GET", jsonData);
