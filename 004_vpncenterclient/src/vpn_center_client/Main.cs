@@ -319,7 +319,7 @@ namespace vpn_center_client
 			{
 				contextMenu.Show(Cursor.Position);
 			}
-			else
+			else if (me != null) // Mono raises Click with plain EventArgs once the menu has opened
 			{
 				contextMenu.Hide();
 			}

@@ -132,7 +132,9 @@ namespace vpn_center_client
 
         public static string PATH_INSTALL()
         {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), OPENVPN_INSTALL_FOLDER);
+            // The full path: where no Program Files folder is known (Mono) the folder is taken under the
+            // current directory.
+            return Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), OPENVPN_INSTALL_FOLDER));
         }
 
         public static string PATH_CONFIG()

@@ -207,7 +207,7 @@ namespace vpn_center.controls
                 }
 
                 ClientDevices.Disconnect();
-                vpn_center_client.PTP.CleanTempConfig(device.id);
+                vpn_center_client.PTP.CleanTempConfig(it.dratefen.vpnbox.api.ConnectionManager.Username);
                 // Device is cleared before Close so that the ping loop and later events see the
                 // disconnected state.
                 this.device = null;
@@ -268,7 +268,7 @@ namespace vpn_center.controls
             string sameNet = HelperValidator.ISCompatibleIP(e.device.ip);
             if (sameNet != null)
             {
-                HelperDialog.InfoDialog(string.Format(vpn_center_client.Properties.Resources.STESSA_RETE, e.device, sameNet));
+                HelperDialog.InfoDialog(string.Format(vpn_center_client.Properties.Resources.STESSA_RETE, e.device.tag, sameNet));
             }
 
             device = e.device;

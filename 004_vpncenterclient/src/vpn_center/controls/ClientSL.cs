@@ -145,7 +145,7 @@ namespace vpn_center.controls
         /// </summary>
         public void Disconnect()
         {
-            vpn_center_client.PTP.CleanTempConfig(device.id);
+            vpn_center_client.PTP.CleanTempConfig(it.dratefen.vpnbox.api.ConnectionManager.Username);
             HelperLog.AppendInfoLog("OVPN", "DISCONNECTED");
             device = null;
             vpn_center_client.ConnectionClient.Close();
