@@ -72,7 +72,10 @@ namespace vpnbox_workspace
 
         public static String Documents { get { return Environment.GetFolderPath(Environment.SpecialFolder.Personal); } }
 
-        public static String DocumentsFolder { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), @"Dratefen\VPN Box 2\"); } }
+        /// <summary>
+        /// The separators are the platform's, so that a command started there finds its folder.
+        /// </summary>
+        public static String DocumentsFolder { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), @"Dratefen\VPN Box 2\".Replace('\\', Path.DirectorySeparatorChar)); } }
 
         /// <summary>
         /// Ritorna il path dell'exe in esecuzione

@@ -36,7 +36,6 @@ namespace vpn_center_api.controls
             InitializeComponent();
 
             gridCommands.DataSource = manager.Model.Collection;
-            gridCommands.Columns["ID"].Visible = false;
             foreach (Device device in devices)
                 comboDevices.Items.Add(device.tag);
             if (devices.Count > 0)
@@ -53,8 +52,6 @@ namespace vpn_center_api.controls
             if (DeviceId == null || !manager.Model.Assignation.ContainsKey(DeviceId))
                 return;
             gridAssigned.DataSource = manager.Model.Assignation[DeviceId].Commands;
-            gridAssigned.Columns["ID"].Visible = false;
-            gridAssigned.Columns["Name"].ReadOnly = true;
         }
 
         private void comboDevices_SelectedIndexChanged(object sender, EventArgs e)
@@ -125,18 +122,30 @@ namespace vpn_center_api.controls
             return button;
         }
 
+        private static DataGridView NewGrid(string name, int x, int y, int width, int height, params DataGridViewColumn[] columns)
+        {
+            var grid = new DataGridView() { Name = name, Location = new Point(x, y), Size = new Size(width, height), AllowUserToAddRows = false, MultiSelect = false, AutoGenerateColumns = false };
+            grid.Columns.AddRange(columns);
+            return grid;
+        }
+
+        private static DataGridViewColumn Column(string property, bool readOnly = false)
+        {
+            return new DataGridViewTextBoxColumn() { DataPropertyName = property, HeaderText = property, Name = property, ReadOnly = readOnly };
+        }
+
         private void InitializeComponent()
         {
             this.SuspendLayout();
 
-            this.gridCommands = new DataGridView() { Name = "gridCommands", Location = new Point(12, 12), Size = new Size(460, 300), AllowUserToAddRows = false, MultiSelect = false };
+            this.gridCommands = NewGrid("gridCommands", 12, 12, 460, 300, Column("Name"), Column("Exec"), Column("Args"), Column("Path"));
             this.btnAdd = NewButton("Add", 12, 318, btnAdd_Click);
             this.btnDelete = NewButton("Delete", 93, 318, btnDelete_Click);
             this.btnRun = NewButton("Run", 174, 318, btnRun_Click);
 
             this.comboDevices = new ComboBox() { Name = "comboDevices", Location = new Point(484, 12), Size = new Size(260, 21), DropDownStyle = ComboBoxStyle.DropDownList };
             this.comboDevices.SelectedIndexChanged += new EventHandler(this.comboDevices_SelectedIndexChanged);
-            this.gridAssigned = new DataGridView() { Name = "gridAssigned", Location = new Point(484, 39), Size = new Size(260, 273), AllowUserToAddRows = false, MultiSelect = false };
+            this.gridAssigned = NewGrid("gridAssigned", 484, 39, 260, 273, Column("Name", true), new DataGridViewCheckBoxColumn() { DataPropertyName = "Autostart", HeaderText = "Autostart", Name = "Autostart" });
             this.btnAssign = NewButton("Assign", 484, 318, btnAssign_Click);
             this.btnRemove = NewButton("Remove", 565, 318, btnRemove_Click);
 
