@@ -180,7 +180,7 @@ class Box:
             return OK, [self.device_view(d) for d in self.user_devices(user)]
         if seg[:3] == ["client", "devices", "v2"] and len(seg) == 5:
             i, connect = seg[4], seg[3] == "connect"
-            if i == "SINGLE-LAN" and not p2p:
+            if not p2p:  # a Single-LAN box has one LAN, whatever the device
                 holder = s["lan_holder"]
                 if connect and not holder:
                     s["lan_holder"] = user["username"]

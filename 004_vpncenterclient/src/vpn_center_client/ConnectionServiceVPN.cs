@@ -255,6 +255,9 @@ namespace vpn_center_client
             {
                 // OpenExisting throws when the name is empty or the process is gone; the catch
                 // then starts a fresh run.
+                // Written as Close does: where named events are not shared between processes
+                // (Mono) the process ends on its input.
+                OpenVPNProcess.StandardInput.Write(ConsoleKey.F4);
                 EventWaitHandle stop = EventWaitHandle.OpenExisting(SERVICEVPNCLOSEEV);
                 stop.Set();
                 OpenVPNProcess.WaitForExit(3000); // Wait 3s to close processt
@@ -265,8 +268,9 @@ namespace vpn_center_client
             } catch(Exception e)
             {
                 Logger.Add(LogLevel.EDEBUG, e.Message, e);
-                // Throws if the worker is still busy, and that exception is not caught here.
-                Start(configName);
+                // A run still ending is restarted by the completion handler.
+                if (Running) restart = r;
+                else Start(configName);
             }
         }
     }

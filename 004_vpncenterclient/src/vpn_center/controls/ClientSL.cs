@@ -145,6 +145,7 @@ namespace vpn_center.controls
         /// </summary>
         public void Disconnect()
         {
+            ClientDevices.Disconnect();
             vpn_center_client.PTP.CleanTempConfig(it.dratefen.vpnbox.api.ConnectionManager.Username);
             HelperLog.AppendInfoLog("OVPN", "DISCONNECTED");
             device = null;
