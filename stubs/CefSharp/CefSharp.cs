@@ -30,16 +30,17 @@ namespace CefSharp
 
 namespace CefSharp.WinForms
 {
-    public class ChromiumWebBrowser : Control
+    public class ChromiumWebBrowser : TextBox
     {
-        private readonly TextBox view = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill, WordWrap = false };
-
         public string Address { get; private set; }
 
         public ChromiumWebBrowser(string address)
         {
+            Multiline = true;
+            ReadOnly = true;
+            ScrollBars = ScrollBars.Both;
+            WordWrap = false;
             Dock = DockStyle.Fill;
-            Controls.Add(view);
             LoadUrl(address);
         }
 
@@ -48,8 +49,8 @@ namespace CefSharp.WinForms
             Address = url;
             string text = url;
             if (url.StartsWith("file://") && File.Exists(url.Substring(7)))
-                text += Environment.NewLine + Environment.NewLine + File.ReadAllText(url.Substring(7)).Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
-            view.Text = text;
+                text += Environment.NewLine + File.ReadAllText(url.Substring(7)).Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
+            Text = text;
         }
     }
 }
