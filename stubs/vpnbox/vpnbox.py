@@ -8,7 +8,7 @@ Devices marked "online" in the seed poll the box by themselves, as a real device
   vpnbox.py --seed seed_p2p.json --port 8443 --vpn-base 127.0.0.10
             [--feed-port 80 --feed-version 1.1.0.0 --setup FILE]
 """
-import argparse, base64, copy, hashlib, ipaddress, json, os, re, ssl, subprocess, tempfile, threading, time
+import argparse, base64, hashlib, ipaddress, json, os, ssl, subprocess, tempfile, threading, time
 from datetime import datetime, timezone
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
@@ -347,7 +347,7 @@ class Handler(BaseHTTPRequestHandler):
             else:
                 try:
                     code, data = box.handle(self.command, self.path.split("?")[0], user, body)
-                except (KeyError, ValueError, TypeError, IndexError) as e:
+                except (KeyError, ValueError, TypeError, IndexError):
                     code, data = INVALID, None
             box.log.append("%s %s %s %s -> %d" % (now(), name, self.command, self.path, code))
         self.reply({"response": code, "data": data})
