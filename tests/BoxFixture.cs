@@ -39,7 +39,7 @@ namespace Tests
             return dir;
         }
 
-        private static Process Start(string seed, int port, string extra)
+        internal static Process Start(string seed, int port, string extra)
         {
             var box = Process.Start(new ProcessStartInfo("python3", string.Format("stubs/vpnbox/vpnbox.py --seed stubs/vpnbox/{0} --port {1} --vpn-base 127.0.0.10 {2}", seed, port, extra))
             {

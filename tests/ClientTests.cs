@@ -37,6 +37,76 @@ namespace Tests
         }
 
         [Fact]
+        public void TrayConnectReachesTheChosenDeviceThatCameOnlineAfterLogin()
+        {
+            // A box of its own: device 2 is polled online here, the other tests see it offline.
+            const string host = "127.0.0.1:18445";
+            var owned = BoxFixture.Start("seed_p2p.json", 18445, "");
+            string cwd = Environment.CurrentDirectory;
+            vpn_center.controls.ClientP2P panel = null;
+            try
+            {
+                Environment.CurrentDirectory = Path.Combine(BoxFixture.Root, "stubs");
+                BoxFixture.Login(host, "user1", "user1");
+                VPNBox.Init();
+                panel = new vpn_center.controls.ClientP2P() { Name = "DEVICES", Client = "2" };
+                string started = null;
+                ConnectionClient.onData += (s, e) => { if (e.Data != null && e.Data.Contains("[config ")) started = e.Data; };
+                // Mono hands a form's completions to the thread that made the first control, which
+                // no loop runs here: the workers complete on the pool, the login's reload runs again.
+                SynchronizationContext.SetSynchronizationContext(new PoolLoop());
+                panel.ClientDevices.Reload();
+                // Its autoconnect refuses the offline device (the dialog stays open on its thread).
+                Wait(() => HelperDialog.DialogOpened);
+
+                panel.ClientDevices.DisableTimer();
+                BoxFixture.Login(host, "device", "device");
+                VPNBox.Polling("2");
+                BoxFixture.Login(host, "user1", "user1");
+                panel.ClientDevices.Reload();
+                Wait(() => panel.Devices().Single(d => d.id == "2").Online());
+
+                panel.Connect();
+                Wait(() => started != null);
+                Assert.True(panel.IsConnected());
+                Assert.Contains(Path.Combine(Path.GetTempPath(), "svc", "user1"), started);
+                panel.Disconnect();
+                Wait(() => !ConnectionClient.Running && VPNBox.ClientDevices().Single(d => d.id == "2").logged_user == "");
+            }
+            finally
+            {
+                panel?.ClientDevices.DisableTimer();
+                Environment.CurrentDirectory = cwd;
+                owned.Kill();
+                owned.WaitForExit();
+            }
+        }
+
+        /// <summary>
+        /// The UI loop for the workers' completions: each runs on the pool with this context. No
+        /// tray is made here, so what its balloon calls throw is dropped.
+        /// </summary>
+        private sealed class PoolLoop : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    SetSynchronizationContext(this);
+                    try { d(state); }
+                    catch (NullReferenceException) when (vpn_center_client.ConnectionManager.Main == null) { }
+                });
+            }
+        }
+
+        private static void Wait(Func<bool> done)
+        {
+            for (int i = 0; i < 100 && !done(); i++)
+                Thread.Sleep(100);
+            Assert.True(done());
+        }
+
+        [Fact]
         public void PointToPointTempConfigIsWrittenAndCleanedOnDisconnect()
         {
             BoxFixture.Login(BoxFixture.P2P, "user1", "user1");

@@ -233,6 +233,11 @@ namespace vpn_center.controls
                     _connected_device = new it.dratefen.vpnbox.api.Device() { id = "SINGLE-LAN", tag = "SINGLE-LAN" };
                 }
             }
+            else if (this.Search != null && _devices != null)
+            {
+                // Point-to-Point connects to the chosen device as the latest list holds it.
+                _connected_device = FindDeviceBy(this.Search) ?? _connected_device;
+            }
             _mode = 1;
             Worker w = new Worker(new DoWorkEventHandler(worker_connect_DoWork), null, new RunWorkerCompletedEventHandler(worker_connect_RunWorkerCompleted), false);
             w.Run(null);
