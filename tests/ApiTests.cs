@@ -34,6 +34,10 @@ namespace Tests
 
             BoxFixture.Login("127.0.0.1:9", "user1", "user1");
             Assert.Contains("Connection failure", Assert.Throws<Exception>(() => VPNBox.Init()).Message);
+
+            // The box's certificate is not issued to this name: the credentials are not sent.
+            BoxFixture.Login("localhost:18443", "user1", "user1");
+            Assert.Contains("validate the certificate", Assert.Throws<Exception>(() => VPNBox.Init()).Message);
         }
 
         [Fact]

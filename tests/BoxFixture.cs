@@ -10,7 +10,7 @@ namespace Tests
 {
     /// <summary>
     /// Runs the VPN Box stand-in twice, a Point-to-Point box and a Single-LAN one, the first with
-    /// the update feed on port 80 (www.updates.example points here, see README).
+    /// the update feed on port 443 (www.updates.example points here, see README).
     /// </summary>
     public sealed class BoxFixture : IDisposable
     {
@@ -25,7 +25,7 @@ namespace Tests
             File.WriteAllText(Setup, "#!/bin/sh\ntouch \"$0.ran\"\n");
             boxes = new[]
             {
-                Start("seed_p2p.json", 18443, "--feed-port 80 --feed-version 9.0.0.0 --setup " + Setup),
+                Start("seed_p2p.json", 18443, "--feed-port 443 --feed-version 9.0.0.0 --setup " + Setup),
                 Start("seed_sl.json", 18444, ""),
             };
             it.dratefen.simpleworkspace.Workspace.Configure(it.dratefen.simpleworkspace.WorkspaceDirectory.ApplicationData, "vpnbox-tests", "SENECAVPNBOX", 100, "Workspace.xml");

@@ -5,6 +5,8 @@ set -uo pipefail
 cd "$(dirname "$0")/.."
 # The updater's feed host (in Workspace.getUpdater) is served by the VPN Box stand-in here.
 grep -q "www.updates.example" /etc/hosts || echo "127.0.0.1 www.updates.example" >> /etc/hosts
+# The stand-in's certificates are signed by its local authority, which Mono is told to trust.
+cert-sync --quiet --user "$(python3 stubs/vpnbox/vpnbox.py --authority)" || exit 1
 dotnet build VPNBox.sln -nologo -v q || exit 1
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
 mkdir -p tests/results

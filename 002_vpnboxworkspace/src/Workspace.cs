@@ -88,8 +88,8 @@ namespace vpnbox_workspace
         public static Updater getUpdater(Boolean client)
         {
             if (!client)
-                return new Updater("http://www.updates.example/Software/VPNBOX/vb_manager_ver.xml", "/vb/version", "/vb/url", "vb_manager_setup.exe");
-            return new Updater("http://www.updates.example/Software/VPNBOX2/vb_communicator_nogui_ver.xml", "/vb/version", "/vb/url", "vb_client_setup.exe");
+                return new Updater("https://www.updates.example/Software/VPNBOX/vb_manager_ver.xml", "/vb/version", "/vb/url", "vb_manager_setup.exe");
+            return new Updater("https://www.updates.example/Software/VPNBOX2/vb_communicator_nogui_ver.xml", "/vb/version", "/vb/url", "vb_client_setup.exe");
         }
 
         public static Boolean IsCompatible(String vpnbox, String version)

@@ -2,11 +2,13 @@
 """Stand-in for the VPN Box appliance (it commands other machines, so it is not rebuilt).
 
 It answers the HTTPS routes that ApiParser.Call maps, from in-memory state started from a seed
-file, with a self-signed certificate made at start; and the updater's feed over plain HTTP.
+file, and the updater's feed over HTTPS. Its certificate, made at start, is signed by a local
+authority (ca/ca.pem beside this file, made once) that the machine is to trust:
+  cert-sync --user "$(python3 vpnbox.py --authority)"
 Devices marked "online" in the seed poll the box by themselves, as a real device would.
 
   vpnbox.py --seed seed_p2p.json --port 8443 --vpn-base 127.0.0.10
-            [--feed-port 80 --feed-version 1.1.0.0 --setup FILE]
+            [--feed-port 443 --feed-version 1.1.0.0 --setup FILE]
 """
 import argparse, base64, hashlib, ipaddress, json, os, ssl, subprocess, tempfile, threading, time
 from datetime import datetime, timezone
@@ -363,7 +365,7 @@ def feed_handler(version, setup):
         def do_GET(self):
             name = self.path.rsplit("/", 1)[-1]
             if name.endswith("_ver.xml"):
-                url = "http://%s/Software/VPNBOX2/%s" % (self.headers.get("Host", "localhost"), "vb_client_setup.exe" if "nogui" in name else "vb_manager_setup.exe")
+                url = "https://%s/Software/VPNBOX2/%s" % (self.headers.get("Host", "localhost"), "vb_client_setup.exe" if "nogui" in name else "vb_manager_setup.exe")
                 raw = ("<vb><version>%s</version><url>%s</url></vb>" % (version, url)).encode()
             elif name.endswith("_setup.exe") and setup:
                 raw = open(setup, "rb").read()
@@ -380,27 +382,63 @@ def feed_handler(version, setup):
     return Feed
 
 
+AUTHORITY = os.path.join(os.path.dirname(os.path.abspath(__file__)), "ca")
+
+
+def authority():
+    """The local authority's certificate and key, made on first use."""
+    cert, key = os.path.join(AUTHORITY, "ca.pem"), os.path.join(AUTHORITY, "ca.key")
+    if not os.path.isfile(cert):
+        os.makedirs(AUTHORITY, exist_ok=True)
+        subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
+                        "-subj", "/CN=VPN Box stand-in authority", "-addext", "basicConstraints=critical,CA:TRUE",
+                        "-addext", "keyUsage=critical,keyCertSign,cRLSign", "-keyout", key, "-out", cert],
+                       check=True, capture_output=True)
+    return cert, key
+
+
+def certificate(folder):
+    """A server certificate for this machine and the feed's host, signed by the authority. Mono
+    matches a name against the DNS entries only, so the address is one too."""
+    ca, ca_key = authority()
+    cert, key, request = (os.path.join(folder, n) for n in ("cert.pem", "key.pem", "request.pem"))
+    subprocess.run(["openssl", "req", "-newkey", "rsa:2048", "-nodes", "-subj", "/CN=vpnbox",
+                    "-keyout", key, "-out", request], check=True, capture_output=True)
+    with open(os.path.join(folder, "ext.cnf"), "w") as ext:
+        ext.write("subjectAltName=IP:127.0.0.1,DNS:127.0.0.1,DNS:www.updates.example\n"
+                  "basicConstraints=CA:FALSE\nextendedKeyUsage=serverAuth\n")
+    subprocess.run(["openssl", "x509", "-req", "-in", request, "-CA", ca, "-CAkey", ca_key, "-set_serial",
+                    str(int.from_bytes(os.urandom(8), "big")), "-days", "2", "-extfile", ext.name, "-out", cert],
+                   check=True, capture_output=True)
+    return cert, key
+
+
 def main():
     ap = argparse.ArgumentParser()
-    ap.add_argument("--seed", required=True)
+    ap.add_argument("--authority", action="store_true", help="make the authority if needed, print its certificate's path")
+    ap.add_argument("--seed")
     ap.add_argument("--port", type=int, default=8443)
     ap.add_argument("--vpn-base", default="127.0.0.10")
     ap.add_argument("--feed-port", type=int)
     ap.add_argument("--feed-version", default="1.0.0.0")
     ap.add_argument("--setup")
     a = ap.parse_args()
+    if a.authority:
+        print(authority()[0])
+        return
+    if not a.seed:
+        ap.error("--seed is required")
 
     Handler.box = Box(json.load(open(a.seed)), a.vpn_base)
     folder = tempfile.mkdtemp(prefix="vpnbox-")
-    cert, key = os.path.join(folder, "cert.pem"), os.path.join(folder, "key.pem")
-    subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "2", "-subj", "/CN=vpnbox",
-                    "-keyout", key, "-out", cert], check=True, capture_output=True)
+    cert, key = certificate(folder)
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     context.load_cert_chain(cert, key)
     server = ThreadingHTTPServer(("127.0.0.1", a.port), Handler)
     server.socket = context.wrap_socket(server.socket, server_side=True)
     if a.feed_port:
         feed = ThreadingHTTPServer(("127.0.0.1", a.feed_port), feed_handler(a.feed_version, a.setup))
+        feed.socket = context.wrap_socket(feed.socket, server_side=True)
         threading.Thread(target=feed.serve_forever, daemon=True).start()
     print("VPN Box stand-in on https://127.0.0.1:%d" % a.port, flush=True)
     server.serve_forever()

@@ -144,7 +144,6 @@ namespace it.dratefen.vpnbox.api
         {
             httpResponse httpData = new httpResponse();
 
-            ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback((x, y, z, w) => true);
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
             try
