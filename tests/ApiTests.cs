@@ -82,10 +82,15 @@ namespace Tests
             Assert.False(VPNBox.LICENSE_VALID);
 
             string backup = VPNBox.Backup();
-            int group = VPNBox.GroupAdd("test_group");
+            // No address given: the box keeps its network settings.
+            VPNBox.Config("VPN Box P2P", 1, false, "", "", false, "", null, null, null, null, null, null);
+            VPNBox.Status();
+            Assert.Equal("127.0.0.1", VPNBox.IP);
+
+            int group = VPNBox.GroupAdd("test's group");
             VPNBox.UsersAdd("test_user", "test_password", group, "192.168.60.0", "255.255.255.0");
             VPNBox.UsersList();
-            Assert.Equal("test_group", VPNBox.Users.Single(u => u.username == "test_user").group);
+            Assert.Equal("test's group", VPNBox.Users.Single(u => u.username == "test_user").group);
 
             BoxFixture.Login(BoxFixture.P2P, "device", "device");
             string id = VPNBox.Register("NEW-DEVICE", "359999999999999", "02:00:00:00:09:09", "192.168.70.1", "255.255.255.0");

@@ -28,7 +28,12 @@ namespace Tests
                 Start("seed_p2p.json", 18443, "--feed-port 443 --feed-version 9.0.0.0 --setup " + Setup),
                 Start("seed_sl.json", 18444, ""),
             };
-            it.dratefen.simpleworkspace.Workspace.Configure(it.dratefen.simpleworkspace.WorkspaceDirectory.ApplicationData, "vpnbox-tests", "SENECAVPNBOX", 100, "Workspace.xml");
+            UseWorkspace("vpnbox-tests");
+        }
+
+        internal static void UseWorkspace(string subfolder)
+        {
+            it.dratefen.simpleworkspace.Workspace.Configure(it.dratefen.simpleworkspace.WorkspaceDirectory.ApplicationData, subfolder, "SENECAVPNBOX", 100, "Workspace.xml");
         }
 
         private static string FindRoot()

@@ -146,9 +146,13 @@ namespace Tests
             string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "vpnbox-commands")).FullName;
             string marker = Path.Combine(folder, "ran");
             File.Delete(marker);
-            File.Delete(Path.Combine(folder, "commands.vboxc"));
+            // An empty commands file opens as no commands.
+            File.WriteAllText(Path.Combine(folder, "commands.vboxc"), "");
 
             var editor = new Manager(folder);
+            Assert.Empty(editor.Model.Collection);
+            Assert.True(editor.Model.defaultHidden("Description"));
+            Assert.False(editor.Model.defaultHidden("Name"));
             editor.Add();
             editor.Add();
             var command = editor.Model.Collection[1];
@@ -221,6 +225,21 @@ namespace Tests
             Workspace.SwitchITA();
             Assert.False(Workspace.IsEnglish);
             Assert.Equal("it-IT", it.dratefen.simpleworkspace.Workspace.Read("Language"));
+
+            // First run, no settings kept: an Italian system stays Italian.
+            var culture = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                BoxFixture.UseWorkspace("vpnbox-tests-first-run");
+                Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = new CultureInfo("it-IT");
+                Workspace.SetCulture();
+                Assert.Equal("it", Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = culture;
+                BoxFixture.UseWorkspace("vpnbox-tests");
+            }
         }
 
         [Fact]

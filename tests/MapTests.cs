@@ -27,6 +27,15 @@ namespace Tests
         }
 
         [Fact]
+        public void WithoutAWorkFolderThePageGoesToTheTempFolder()
+        {
+            string cache = Path.Combine(Path.GetTempPath(), "_map_cache.html");
+            File.Delete(cache);
+            new Map();
+            Assert.Contains("callback=initMap", File.ReadAllText(cache));
+        }
+
+        [Fact]
         public void PointTextIsEscapedForTheScript()
         {
             var data = new MapData();

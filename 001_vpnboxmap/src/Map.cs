@@ -21,8 +21,8 @@ namespace vpnbox_map
 
         /// <summary>
         /// Order matters: CEF must be initialized before the ChromiumWebBrowser is created. Init
-        /// runs from here and combines workdir into a file path, so workdir must be a non-null
-        /// folder.
+        /// runs from here and combines workdir into a file path; without a workdir (the designer's
+        /// call) the temp folder is used.
         /// </summary>
         public Map(string workdir = null)
         {
@@ -32,17 +32,19 @@ namespace vpnbox_map
             browser = new ChromiumWebBrowser("https://blank.page/");
             Controls.Add(browser);
 
-            this.workdir = workdir;
+            this.workdir = workdir ?? Path.GetTempPath();
             Init();
         }
         private const string AGENT = "User-Agent: DRATEFEN VPN BOX CLIENT COMMUNICATOR";
 
         /// <summary>
         /// Sets the CEF cache under the local application data folder, adds media-stream switches,
-        /// and starts the CEF runtime for this process.
+        /// and starts the CEF runtime for this process, once: a later control uses it as it is.
         /// </summary>
         void InitCefBrowser()
         {
+            if (Cef.IsInitialized)
+                return;
             CefRuntime.SubscribeAnyCpuAssemblyResolver(null);
 
             CefSettings settings = new CefSettings();

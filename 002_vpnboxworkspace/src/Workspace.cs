@@ -42,7 +42,7 @@ namespace vpnbox_workspace
             }
             else
             {
-                if (Thread.CurrentThread.CurrentCulture.ThreeLetterISOLanguageName != ita)
+                if (Thread.CurrentThread.CurrentCulture.TwoLetterISOLanguageName != ita)
                 {
                     Thread.CurrentThread.CurrentCulture = EngCulture;
                     Thread.CurrentThread.CurrentUICulture = EngCulture;

@@ -21,9 +21,16 @@ namespace CefSharp
 
     public static class Cef
     {
+        public static bool IsInitialized { get; private set; }
+
+        /// <summary>
+        /// As CefSharp's: the runtime starts once per process, and a second call throws.
+        /// </summary>
         public static bool Initialize(CefSettings settings)
         {
-            return true;
+            if (IsInitialized)
+                throw new InvalidOperationException("Cef.Initialize can only be called once per process.");
+            return IsInitialized = true;
         }
     }
 }

@@ -47,7 +47,7 @@ namespace vpn_center_api.commands
         /// </summary>
         public bool defaultHidden(string id)
         {
-            return !"[DESCRIPTION],[DI1],[DI2],[DO1],[DO2],[DIDO1],[DIDO2]".Contains($"[{id.ToUpper()}]");
+            return "[DESCRIPTION],[DI1],[DI2],[DO1],[DO2],[DIDO1],[DIDO2]".Contains($"[{id.ToUpper()}]");
         }
 
         /// <summary>

@@ -24,8 +24,8 @@ namespace vpn_center_api.commands
         {
             Documents = path;
             filename = System.IO.Path.Combine(path, "commands.vboxc");
-            // Import leaves Model untouched when the file is absent, so the empty model below is
-            // only built on first run or when the file deserializes to null.
+            // Import leaves Model untouched when the file is absent or deserializes to null, so the
+            // empty model below is only built then.
             Import(filename);
             if (Model == null)
             {
@@ -49,10 +49,11 @@ namespace vpn_center_api.commands
             if (File.Exists(filename))
             {
                 // Replaces the whole model, so any unsaved in-memory edits are lost.
-                Model = JsonConvert.DeserializeObject<Commands>(File.ReadAllText(filename));
+                Model = JsonConvert.DeserializeObject<Commands>(File.ReadAllText(filename)) ?? Model;
                 // Refreshes assignment names from the commands so renamed commands show their
                 // current name.
-                UpdateCollection();
+                if (Model != null)
+                    UpdateCollection();
             }
         }
 
@@ -127,7 +128,7 @@ namespace vpn_center_api.commands
         public bool Exec(Command command)
         {
             var p = new ProcessStartInfo(command.Exec) { WorkingDirectory = command.Path, UseShellExecute = true, Arguments = command.Args };
-            Process.Start(p);
+            Process.Start(p)?.Dispose();
             return true;
         }
 

@@ -327,7 +327,7 @@ namespace it.dratefen.vpnbox.api
             d.Add("GMAP_TYPE", gmap_type);
             d.Add("GMAP_ZOOM", gmap_zoom);
 
-            if (ip != null || ip == "")
+            if (ip != null && ip != "")
             {
                 d.Add("IP", ip);
                 d.Add("DHCP", dhcp ? "1" : "0");
@@ -590,7 +590,7 @@ namespace it.dratefen.vpnbox.api
             {
                 throw new Exception(r.error);
             }
-            if (LoadFragment<object>("data", r.response).GetType().ToString() == "Newtonsoft.Json.Linq.JArray")
+            if (LoadFragment<object>("data", r.response)?.GetType().ToString() == "Newtonsoft.Json.Linq.JArray")
                 return jsonResponse<apiDevices>(r).data;
             else
             {
@@ -610,7 +610,7 @@ namespace it.dratefen.vpnbox.api
             {
                 throw new Exception(r.error);
             }
-            if (LoadFragment<object>("data", r.response).GetType().ToString() == "Newtonsoft.Json.Linq.JArray")
+            if (LoadFragment<object>("data", r.response)?.GetType().ToString() == "Newtonsoft.Json.Linq.JArray")
                 return jsonResponse<apiDevices>(r).data;
             else
             {
@@ -649,7 +649,7 @@ namespace it.dratefen.vpnbox.api
                 throw new Exception(r.error);
             }
             _lastcheck = DateTime.Now;
-            if (LoadFragment<object>("data", r.response).GetType().ToString() == "Newtonsoft.Json.Linq.JArray")
+            if (LoadFragment<object>("data", r.response)?.GetType().ToString() == "Newtonsoft.Json.Linq.JArray")
                 return jsonResponse<apiDevices>(r).data;
             else
             {
@@ -791,7 +791,7 @@ namespace it.dratefen.vpnbox.api
                 throw new Exception(r.error);
             }
             _lastcheck = DateTime.Now;
-            if (LoadFragment<object>("data", r.response).GetType().ToString() == "Newtonsoft.Json.Linq.JArray")
+            if (LoadFragment<object>("data", r.response)?.GetType().ToString() == "Newtonsoft.Json.Linq.JArray")
                 return jsonResponse<apiDevices>(r).data;
             else
             {
@@ -937,7 +937,7 @@ namespace it.dratefen.vpnbox.api
         }
         public static bool TimeNotSync()
         {
-            return DATETIME != null && ServerTimeDiff() > 2;
+            return DATETIME != null && DATETIME != "UNKNOWN" && ServerTimeDiff() > 2;
         }
 
 

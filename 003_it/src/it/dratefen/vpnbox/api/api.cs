@@ -177,8 +177,6 @@ namespace it.dratefen.vpnbox.api
 
                 if (data != null)
                 {
-                    data = data.Replace("'", "\"");
-
                     if (Debug)
                         Logger.Add(LogLevel.INFO, "DATA" + data);
 
@@ -727,7 +725,7 @@ namespace it.dratefen.vpnbox.api
 
         String GetWebServerAddress()
         {
-            if (string.CompareOrdinal(FwRevPart, "4.0.0.0") < 0)
+            if (new Version(FwRevPart) < new Version(VPNBox.MIN_PASS_FAMILY_HTTPS_FWVER))
                 return "http://{0}:8080";
 
             return "https://{0}";
@@ -754,17 +752,19 @@ namespace it.dratefen.vpnbox.api
                 if (string.IsNullOrEmpty(address))
                     return false;
 
-                Ping ping = new Ping();
-                PingReply reply = ping.Send(address);
+                using (Ping ping = new Ping())
+                {
+                    PingReply reply = ping.Send(address);
 
-                if (reply.Status == IPStatus.Success)
-                {
-                    System.Diagnostics.Process.Start(string.Format(GetWebServerAddress(), address));
-                    return true;
-                }
-                else
-                {
-                    return false;
+                    if (reply.Status == IPStatus.Success)
+                    {
+                        System.Diagnostics.Process.Start(string.Format(GetWebServerAddress(), address));
+                        return true;
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
             }
             catch (Exception)
@@ -787,10 +787,12 @@ namespace it.dratefen.vpnbox.api
                 if (string.IsNullOrEmpty(address))
                     return false;
 
-                Ping ping = new Ping();
-                PingReply reply = ping.Send(address);
+                using (Ping ping = new Ping())
+                {
+                    PingReply reply = ping.Send(address);
 
-                return reply.Status == IPStatus.Success;
+                    return reply.Status == IPStatus.Success;
+                }
             }
             catch (Exception)
             {
