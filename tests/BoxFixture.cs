@@ -29,6 +29,8 @@ namespace Tests
                 Start("seed_sl.json", 18444, ""),
             };
             UseWorkspace("vpnbox-tests");
+            // Each message box a test leaves open holds a pool thread.
+            ThreadPool.SetMinThreads(64, 64);
         }
 
         internal static void UseWorkspace(string subfolder)
@@ -46,7 +48,7 @@ namespace Tests
 
         internal static Process Start(string seed, int port, string extra)
         {
-            var box = Process.Start(new ProcessStartInfo("python3", string.Format("stubs/vpnbox/vpnbox.py --seed stubs/vpnbox/{0} --port {1} --vpn-base 127.0.0.10 {2}", seed, port, extra))
+            var box = Process.Start(new ProcessStartInfo("python3", string.Format("stubs/vpnbox/vpnbox.py --seed {0} --port {1} --vpn-base 127.0.0.10 {2}", Path.Combine("stubs/vpnbox", seed), port, extra))
             {
                 WorkingDirectory = Root,
                 UseShellExecute = false,

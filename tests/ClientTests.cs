@@ -56,15 +56,17 @@ namespace Tests
                 // no loop runs here: the workers complete on the pool, the login's reload runs again.
                 SynchronizationContext.SetSynchronizationContext(new PoolLoop());
                 panel.ClientDevices.Reload();
-                // Its autoconnect refuses the offline device (the dialog stays open on its thread).
+                // Its autoconnect refuses the offline device; the user closes the message.
+                CloseDialog();
+                // So does a tray Connect. While its message is open the device comes online; once
+                // it is closed the list refreshes by itself.
+                panel.Connect();
                 Wait(() => HelperDialog.DialogOpened);
-
-                panel.ClientDevices.DisableTimer();
                 BoxFixture.Login(host, "device", "device");
                 VPNBox.Polling("2");
                 BoxFixture.Login(host, "user1", "user1");
-                panel.ClientDevices.Reload();
-                Wait(() => panel.Devices().Single(d => d.id == "2").Online());
+                CloseDialog();
+                Wait(() => panel.Devices().Single(d => d.id == "2").Online(), 150);
 
                 panel.Connect();
                 Wait(() => started != null);
@@ -83,27 +85,191 @@ namespace Tests
         }
 
         /// <summary>
-        /// The UI loop for the workers' completions: each runs on the pool with this context. No
-        /// tray is made here, so what its balloon calls throw is dropped.
+        /// A box of its own whose version the feed's update does not fit, so that no offer is
+        /// asked; user2's password holds a space.
+        /// </summary>
+        private static System.Diagnostics.Process StartOwnBox(int port)
+        {
+            string seed = Path.Combine(Path.GetTempPath(), "vpnbox-seed-3.json");
+            File.WriteAllText(seed, File.ReadAllText(Path.Combine(BoxFixture.Root, "stubs", "vpnbox", "seed_p2p.json"))
+                .Replace("\"mode\": 1,", "\"mode\": 1, \"version\": \"3.0.0.0\",")
+                .Replace("\"users\": [", "\"users\": [{\"username\": \"user2\", \"password\": \"two words\", \"permission\": 2, \"group\": 1},"));
+            return BoxFixture.Start(seed, port, "");
+        }
+
+        [Fact]
+        public void ASecondStartHandsItsArgumentsToTheRunningOne()
+        {
+            const string host = "127.0.0.1:18447";
+            var owned = StartOwnBox(18447);
+            var program = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", string.Format("\"{0}\" {1} user1 user1 350000000000001",
+                Path.Combine(BoxFixture.Root, "004_vpncenterclient", "bin", "Debug", "net48", "vpn_center_client.exe"), host))
+            {
+                WorkingDirectory = Path.Combine(BoxFixture.Root, "stubs"),
+                UseShellExecute = false,
+            });
+            try
+            {
+                // The autoconnect completes once the window's loop runs: then a second start with
+                // user2's arguments, and one with none, which logs in again with the same.
+                Wait(() => BoxLog(host, "user1 GET /client/devices/v2/connect/1 -> 0"), 300);
+                HandOver(host, "user2", "two words", "350000000000001");
+                Wait(() => BoxLog(host, "user2 GET /client/devices/v2/connect/1 -> 0"), 200);
+                HandOver();
+                Wait(() => BoxLog(host, "user2 GET /client/devices/v2/disconnect/1 -> 0"), 200);
+            }
+            finally
+            {
+                program.Kill();
+                program.WaitForExit();
+                owned.Kill();
+                owned.WaitForExit();
+            }
+        }
+
+        /// <summary>
+        /// Whether the box's recent log holds the line.
+        /// </summary>
+        private static bool BoxLog(string host, string line)
+        {
+            BoxFixture.Login(host, "supervisor", "admin");
+            return VPNBox.Logging().Values.Any(l => l.EndsWith(line));
+        }
+
+        /// <summary>
+        /// What a second start writes to the running one: "SHOW", then its arguments.
+        /// </summary>
+        private static void HandOver(params string[] args)
+        {
+            using (var pipe = new System.IO.Pipes.NamedPipeClientStream(".", "VPN_CLIENT_COMMUNICATOR_PIPE", System.IO.Pipes.PipeDirection.Out))
+            {
+                pipe.Connect(1000);
+                using (var writer = new StreamWriter(pipe))
+                {
+                    writer.WriteLine("SHOW");
+                    writer.WriteLine(string.Join("\0", args));
+                }
+            }
+        }
+
+        [Fact]
+        public void TrayMenuRefreshesWhenTheChosenDeviceIsNotInTheList()
+        {
+            var owned = StartOwnBox(18446);
+            string cwd = Environment.CurrentDirectory;
+            Main main = null;
+            try
+            {
+                Environment.CurrentDirectory = Path.Combine(BoxFixture.Root, "stubs");
+                main = new Main(new[] { "127.0.0.1:18446", "user1", "user1", "350000000000009" });
+                // Its forms put back Mono's own context, as in the tray Connect test: the login's
+                // reload runs again, finds no such device, and the user closes that message.
+                SynchronizationContext.SetSynchronizationContext(new PoolLoop());
+                ((vpn_center.controls.ClientP2P)main.panel).ClientDevices.Reload();
+                CloseDialog();
+                PoolLoop.Run(() => main.UpdateConnectionData());
+                Assert.False(main.panel.IsConnected());
+
+                // Logged in again, as the pipe does, to a device that then leaves the list.
+                PoolLoop.Run(() =>
+                {
+                    main.StopActiveVPNServices(null);
+                    main.AutoLogin(new[] { "127.0.0.1:18446", "user1", "user1", "350000000000001" });
+                });
+                var devices = ((vpn_center.controls.ClientP2P)main.panel).ClientDevices;
+                SynchronizationContext.SetSynchronizationContext(new PoolLoop());
+                devices.Reload();
+                Wait(() => main.panel.IsConnected());
+                devices.DisableTimer();
+                BoxFixture.Login("127.0.0.1:18446", "supervisor", "admin");
+                VPNBox.GroupDisassociate("1/1");
+                BoxFixture.Login("127.0.0.1:18446", "user1", "user1");
+                devices.Reload();
+                Wait(() => main.panel.Devices().Count == 1);
+                PoolLoop.Run(() => main.UpdateConnectionData());
+
+                // Back in the group, so that it is released at the end.
+                BoxFixture.Login("127.0.0.1:18446", "supervisor", "admin");
+                VPNBox.GroupAssociate(1, "1");
+                BoxFixture.Login("127.0.0.1:18446", "user1", "user1");
+            }
+            finally
+            {
+                if (main != null)
+                {
+                    PoolLoop.Run(() => main.StopActiveVPNServices(null));
+                    (main.panel as vpn_center.controls.ClientP2P)?.ClientDevices.DisableTimer();
+                    // The tunnels' last events find no tray, as in the other tests.
+                    vpn_center_client.ConnectionManager.Main = null;
+                    vpn_center_client.ServiceVPNConnectionManager.Main = null;
+                    // Mono leaves the disposed form's tray icon to its finalizer, which at exit
+                    // would reach for the display that is gone.
+                    PoolLoop.Run(() =>
+                    {
+                        GC.SuppressFinalize(typeof(Main).GetField("notifyIcon", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(main));
+                        main.Dispose();
+                    });
+                }
+                Environment.CurrentDirectory = cwd;
+                owned.Kill();
+                owned.WaitForExit();
+            }
+        }
+
+        /// <summary>
+        /// The UI loop for the workers' completions: each runs on the pool with this context, one
+        /// at a time as on the UI thread. Without a tray, what its balloon calls throw is dropped.
         /// </summary>
         private sealed class PoolLoop : SynchronizationContext
         {
+            private static readonly object turn = new object();
+
+            /// <summary>
+            /// What the test itself does on the form, in the UI thread's turn. A message box left
+            /// open by a failed step keeps the turn: after 10 s the test goes on without it.
+            /// </summary>
+            public static void Run(Action action)
+            {
+                bool mine = Monitor.TryEnter(turn, 10000);
+                try { action(); }
+                finally { if (mine) Monitor.Exit(turn); }
+            }
+
             public override void Post(SendOrPostCallback d, object state)
             {
                 ThreadPool.QueueUserWorkItem(_ =>
                 {
                     SetSynchronizationContext(this);
-                    try { d(state); }
-                    catch (NullReferenceException) when (vpn_center_client.ConnectionManager.Main == null) { }
+                    lock (turn)
+                    {
+                        try { d(state); }
+                        catch (NullReferenceException) when (vpn_center_client.ConnectionManager.Main == null) { }
+                    }
                 });
             }
         }
 
-        private static void Wait(Func<bool> done)
+        private static void Wait(Func<bool> done, int tenths = 100)
         {
-            for (int i = 0; i < 100 && !done(); i++)
+            for (int i = 0; i < tenths && !done(); i++)
                 Thread.Sleep(100);
             Assert.True(done());
+        }
+
+        /// <summary>
+        /// Closes the message box that is open on a worker's thread, as its OK button does.
+        /// </summary>
+        private static void CloseDialog()
+        {
+            Wait(() => HelperDialog.DialogOpened);
+            // The flag is up just before the box's form is made.
+            Wait(() =>
+            {
+                foreach (var form in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Where(f => f.Modal && f.IsHandleCreated).ToList())
+                    form.Invoke(new Action(form.Close));
+                Thread.Sleep(100);
+                return !HelperDialog.DialogOpened;
+            });
         }
 
         [Fact]
@@ -112,11 +278,17 @@ namespace Tests
             BoxFixture.Login(BoxFixture.P2P, "user1", "user1");
             VPNBox.Init();
             var device = VPNBox.ClientDevices().First();
-            string ovpn = PTP.SaveTempConfig(device, VPNBox.Connect(device.id));
+            var config = VPNBox.Connect(device.id);
+            string ovpn = PTP.SaveTempConfig(device, config);
             string conf = File.ReadAllText(ovpn);
             Assert.Contains("remote " + BoxFixture.P2P + " " + device.port, conf);
             Assert.DoesNotContain("{PATH_", conf);
             Assert.Equal("user1\nuser1", File.ReadAllText(Path.ChangeExtension(ovpn, ".auth")));
+
+            // The exported config names its files beside it, the tls-auth key among them.
+            string export = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "vpnbox-export")).FullName;
+            Assert.Contains("tls-auth " + device.tag + "_ta.crt", File.ReadAllText(PTP.SaveUserConfig(device, config, export)));
+            Assert.True(File.Exists(Path.Combine(export, device.tag + "_ta.crt")));
 
             VPNBox.Disconnect(device.id);
             PTP.CleanTempConfig(it.dratefen.vpnbox.api.ConnectionManager.Username);
@@ -127,10 +299,57 @@ namespace Tests
         public void ServiceVpnConfigUsesTheBoxPort()
         {
             BoxFixture.Login(BoxFixture.P2P, "user1", "user1");
-            string ovpn = ServiceVPN.SaveTempConfig(VPNBox.CreateServiceVpn());
+            var config = VPNBox.CreateServiceVpn();
+            string ovpn = ServiceVPN.SaveTempConfig(config);
             Assert.Contains("remote " + BoxFixture.P2P + " 443", File.ReadAllText(ovpn));
             ServiceVPN.CleanTempConfig();
             Assert.False(File.Exists(ovpn));
+
+            string export = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "vpnbox-export")).FullName;
+            Assert.Contains("tls-auth vpnsvc_ta.crt", File.ReadAllText(ServiceVPN.SaveUserConfig(config, export)));
+            Assert.True(File.Exists(Path.Combine(export, "vpnsvc_ta.crt")));
+        }
+
+        [Fact]
+        public void ServiceVpnRestartsOnceWhenAskedAndReportsAFailedStartAsAnError()
+        {
+            string cwd = Environment.CurrentDirectory;
+            var codes = new System.Collections.Concurrent.ConcurrentQueue<int>();
+            int connected = 0;
+            try
+            {
+                Environment.CurrentDirectory = Path.Combine(BoxFixture.Root, "stubs");
+                SynchronizationContext.SetSynchronizationContext(new PoolLoop());
+                ConnectionServiceVPN.Clean();
+                ConnectionServiceVPN.onError += (s, e) => codes.Enqueue(e.code);
+                ConnectionServiceVPN.onData += (s, e) => { if (e.Data != null && e.Data.EndsWith("Initialization Sequence Completed")) Interlocked.Increment(ref connected); };
+
+                ConnectionServiceVPN.Start(Path.Combine(Path.GetTempPath(), "missing.ovpn"));
+                Wait(() => codes.Count > 0);
+                Assert.Equal(new[] { 1 }, codes);
+
+                BoxFixture.Login(BoxFixture.P2P, "user1", "user1");
+                ConnectionServiceVPN.Start(ServiceVPN.SaveTempConfig(VPNBox.CreateServiceVpn()));
+                Wait(() => connected == 1);
+                ConnectionServiceVPN.Stop(true);
+                Wait(() => connected == 2);
+
+                // Closed, and then stopped while ended: it stays down.
+                ConnectionServiceVPN.Close();
+                Wait(() => !ConnectionServiceVPN.Running);
+                Thread.Sleep(1000);
+                ConnectionServiceVPN.Stop(false);
+                Thread.Sleep(1000);
+                Assert.False(ConnectionServiceVPN.Running);
+                Assert.Equal(2, connected);
+            }
+            finally
+            {
+                ConnectionServiceVPN.Close();
+                ConnectionServiceVPN.Clean();
+                ServiceVPN.CleanTempConfig();
+                Environment.CurrentDirectory = cwd;
+            }
         }
 
         [Fact]

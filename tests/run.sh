@@ -10,6 +10,7 @@ cert-sync --quiet --user "$(python3 stubs/vpnbox/vpnbox.py --authority)" || exit
 dotnet build VPNBox.sln -nologo -v q || exit 1
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
 mkdir -p tests/results
+rm -f tests/results/results.xml
 xvfb-run -a env MONO_IOMAP=all mono "$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" \
     tests/bin/Debug/net48/Tests.dll -noshadow -xml tests/results/results.xml
 code=$?

@@ -95,7 +95,7 @@ namespace vpn_center_client
                         {
                             ConnectionManager.ShowTry();
                             ConnectionManager.MessageTry(String.Format("Connected"), 5000);
-                            onConnect.Invoke(null, null);
+                            onConnect?.Invoke(null, null);
                         }
 
                         // IP Address
@@ -112,14 +112,14 @@ namespace vpn_center_client
                         if (uState.Contains("Restart"))
                         {
                             ConnectionManager.MessageTry(String.Format("Restart..."),5000);
-                            onRestart.Invoke(null, null);
+                            onRestart?.Invoke(null, null);
                         }
 
                         // Retries
                         if (uState.Contains("TCP: connect to [AF_INET]") && uState.Contains("failed, will try again in"))
                         {
                             ConnectionManager.MessageTry(String.Format("Retry..."),5000);
-                            onError.Invoke(null, new ErrorEventArgs() { code = 2 }); // retring
+                            onError?.Invoke(null, new ErrorEventArgs() { code = 2 }); // retring
                         }
                     }
 
@@ -127,16 +127,16 @@ namespace vpn_center_client
 
                 case 1: // disconnection
                     ConnectionManager.MessageTry(String.Format("Disconnected"), 5000);
-                    onDisconnect.Invoke(null, null);
+                    onDisconnect?.Invoke(null, null);
                     break;
 
-                case 2: // closing client by user
+                case 2: // error exit or failed start
                     ConnectionManager.HideTry();
-                    onError.Invoke(null, new ErrorEventArgs() { code = 0 }); // normal operation
+                    onError?.Invoke(null, new ErrorEventArgs() { code = 1 }); // other errors
                     break;
 
                 default:
-                    onError.Invoke(null, new ErrorEventArgs() { code = 1 }); // other errors
+                    onError?.Invoke(null, new ErrorEventArgs() { code = 1 }); // other errors
                     break;
             }
            
@@ -171,6 +171,7 @@ namespace vpn_center_client
 
                 startInfo.Arguments = arguments;
 
+                OpenVPNProcess?.Dispose();
                 OpenVPNProcess = System.Diagnostics.Process.Start(startInfo);
 
                 OpenVPNProcess.OutputDataReceived += new DataReceivedEventHandler(DataReceivedEventHandler);
@@ -194,18 +195,15 @@ namespace vpn_center_client
         }
 
         /// <summary>
-        /// Only runs when onData has listeners; the other events are then assumed to have listeners
-        /// too, otherwise GetInvocationList throws on null. onRestart is never cleared.
+        /// Removes every listener of every event; an event without listeners is skipped.
         /// </summary>
         public static void Clean()
         {
-            if (onData != null)
-            {
-                foreach (EventHandler<DataEventArgs> d in onData.GetInvocationList()) { onData -= d; }
-                foreach (EventHandler d in onConnect.GetInvocationList()) { onConnect -= d; }
-                foreach (EventHandler d in onDisconnect.GetInvocationList()) { onDisconnect -= d; }
-                foreach (EventHandler<ErrorEventArgs> d in onError.GetInvocationList()) { onError -= d; }
-            }
+            foreach (EventHandler<DataEventArgs> d in onData?.GetInvocationList() ?? new Delegate[0]) { onData -= d; }
+            foreach (EventHandler d in onConnect?.GetInvocationList() ?? new Delegate[0]) { onConnect -= d; }
+            foreach (EventHandler d in onRestart?.GetInvocationList() ?? new Delegate[0]) { onRestart -= d; }
+            foreach (EventHandler d in onDisconnect?.GetInvocationList() ?? new Delegate[0]) { onDisconnect -= d; }
+            foreach (EventHandler<ErrorEventArgs> d in onError?.GetInvocationList() ?? new Delegate[0]) { onError -= d; }
         }
 
         private static void DataReceivedEventHandler(object sender, DataReceivedEventArgs e)
@@ -221,8 +219,8 @@ namespace vpn_center_client
                 {
                     // Writes F4 to the process input before the close event is signalled.
                     OpenVPNProcess.StandardInput.Write(ConsoleKey.F4); // to "avoid" confirmation message
-                    EventWaitHandle vpncloseEvent = EventWaitHandle.OpenExisting(VPNCLOSEEV);
-                    vpncloseEvent.Set();
+                    using (EventWaitHandle vpncloseEvent = EventWaitHandle.OpenExisting(VPNCLOSEEV))
+                        vpncloseEvent.Set();
                     // After up to 3 s the process is killed whether or not it has exited.
                     OpenVPNProcess.WaitForExit(3000); // Wait 3s to close processt
                     Worker.CancelAsync();

@@ -67,8 +67,7 @@ namespace vpn_center_client
 
         /// <summary>
         /// Runs when Run returns. It forwards a null Data to onData and then restarts the worker
-        /// while restart is set. Nothing shown clears restart, so once Stop(true) sets it, every
-        /// later exit starts the run again.
+        /// once when Stop(true) asked for it.
         /// </summary>
         static void Worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
@@ -87,6 +86,7 @@ namespace vpn_center_client
 
             if (restart)
             {
+                restart = false;
                 // Safe to call here because the worker is no longer busy when this event runs.
                 Worker.RunWorkerAsync(configName);
             }
@@ -104,8 +104,7 @@ namespace vpn_center_client
             switch (e.ProgressPercentage)
             {
                 case 3:
-                    // All line parsing is skipped when no one listens to onData. onConnect and
-                    // onRestart are still invoked without a null check.
+                    // All line parsing is skipped when no one listens to onData.
                     if (onData != null)
                     {
                         onData.Invoke(null, new DataEventArgs() { Data = uState });
@@ -115,21 +114,21 @@ namespace vpn_center_client
                             // Warming Start Up
                             if (uState.EndsWith("Initialization Sequence Completed"))
                             {
-                                onConnect.Invoke(null, null);
+                                onConnect?.Invoke(null, null);
                                 ConnectionManager.MessageTry(Resources.SERVICE_VPN_CONNECTED, 5000);
                             }
 
                             // Restart
                             if (uState.Contains("Restart"))
                             {
-                                onRestart.Invoke(null, null);
+                                onRestart?.Invoke(null, null);
                                 ConnectionManager.MessageTry(Resources.SERVICE_VPN_RESTART, 5000);
                             }
 
                             // Retries
                             if (uState.Contains("TCP: connect to [AF_INET]") && uState.Contains("failed, will try again in"))
                             {
-                                onError.Invoke(null, new ErrorEventArgs() { code = 2 }); // retryng
+                                onError?.Invoke(null, new ErrorEventArgs() { code = 2 }); // retryng
                             }
                         }
                     }
@@ -143,10 +142,10 @@ namespace vpn_center_client
                     }
                     break;
 
-                case 2: // closing client by user
+                case 2: // error exit or failed start
                     if (onError != null)
                     {
-                        onError.Invoke(null, new ErrorEventArgs() { code = 0 }); // normal operation
+                        onError.Invoke(null, new ErrorEventArgs() { code = 1 }); // other errors
                     }
 
                     break;
@@ -207,13 +206,11 @@ namespace vpn_center_client
 
         public static void Clean()
         {
-            if (onData != null)
-            {
-                foreach (EventHandler<DataEventArgs> d in onData.GetInvocationList()) { onData -= d; }
-                foreach (EventHandler d in onConnect.GetInvocationList()) { onConnect -= d; }
-                foreach (EventHandler d in onDisconnect.GetInvocationList()) { onDisconnect -= d; }
-                foreach (EventHandler<ErrorEventArgs> d in onError.GetInvocationList()) { onError -= d; }
-            }
+            foreach (EventHandler<DataEventArgs> d in onData?.GetInvocationList() ?? new Delegate[0]) { onData -= d; }
+            foreach (EventHandler d in onConnect?.GetInvocationList() ?? new Delegate[0]) { onConnect -= d; }
+            foreach (EventHandler d in onRestart?.GetInvocationList() ?? new Delegate[0]) { onRestart -= d; }
+            foreach (EventHandler d in onDisconnect?.GetInvocationList() ?? new Delegate[0]) { onDisconnect -= d; }
+            foreach (EventHandler<ErrorEventArgs> d in onError?.GetInvocationList() ?? new Delegate[0]) { onError -= d; }
         }
 
         private static void DataReceivedEventHandler(object sender, DataReceivedEventArgs e)
@@ -227,15 +224,15 @@ namespace vpn_center_client
             {
                 try
                 {
+                    // Set before the signal so the exit that follows is reported as a disconnection
+                    // and not as an error.
+                    Cancelled = true;
                     OpenVPNProcess.StandardInput.Write(ConsoleKey.F4); // to "avoid" confirmation message
-                    EventWaitHandle vpncloseEvent = EventWaitHandle.OpenExisting(SERVICEVPNCLOSEEV);
-                    vpncloseEvent.Set();
+                    using (EventWaitHandle vpncloseEvent = EventWaitHandle.OpenExisting(SERVICEVPNCLOSEEV))
+                        vpncloseEvent.Set();
                     OpenVPNProcess.WaitForExit(3000); // Wait 3s to close processt
                     Worker.CancelAsync();
                     SERVICEVPNCLOSEEV = "";
-                    // Set before Kill so the exit that follows is reported as a disconnection and
-                    // not as an error.
-                    Cancelled = true;
                     OpenVPNBase.CloseAppendedOpenSSL();
                     OpenVPNProcess.Kill();
                 }
@@ -254,15 +251,15 @@ namespace vpn_center_client
             try
             {
                 // OpenExisting throws when the name is empty or the process is gone; the catch
-                // then starts a fresh run.
+                // then starts a fresh run if a restart was asked.
                 // Written as Close does: where named events are not shared between processes
-                // (Mono) the process ends on its input.
+                // (Mono) the process ends on its input. Cancelled is set first, as in Close.
+                Cancelled = true;
                 OpenVPNProcess.StandardInput.Write(ConsoleKey.F4);
-                EventWaitHandle stop = EventWaitHandle.OpenExisting(SERVICEVPNCLOSEEV);
-                stop.Set();
+                using (EventWaitHandle stop = EventWaitHandle.OpenExisting(SERVICEVPNCLOSEEV))
+                    stop.Set();
                 OpenVPNProcess.WaitForExit(3000); // Wait 3s to close processt
                 Worker.CancelAsync();
-                Cancelled = true;
                 restart = r;
 
             } catch(Exception e)
@@ -270,7 +267,7 @@ namespace vpn_center_client
                 Logger.Add(LogLevel.EDEBUG, e.Message, e);
                 // A run still ending is restarted by the completion handler.
                 if (Running) restart = r;
-                else Start(configName);
+                else if (r) Start(configName);
             }
         }
     }

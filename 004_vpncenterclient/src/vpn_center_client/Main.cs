@@ -253,10 +253,11 @@ namespace vpn_center_client
 				if (panel.IsConnected())
 				{
 					// In Point To Point mode the label shows the tag of the device whose id equals
-					// Client; in Single Lan mode it shows a fixed name.
+					// Client, none when the list no longer holds it; in Single Lan mode it shows a
+					// fixed name.
 					connectToolStripMenuItem.Text = String.Format(Resources.CONNECTED_TO, 
 						(VPNBox.P2P) ?
-							(panel as ClientP2P).Devices().Where(d => d.id.Equals(this.Client)).FirstOrDefault().tag :
+							(panel as ClientP2P).Devices().Where(d => d.id.Equals(this.Client)).FirstOrDefault()?.tag :
 							"SINGLE LAN NETWORK"
 					);
 
@@ -280,9 +281,9 @@ namespace vpn_center_client
 					if (panel.Devices().Count == 0)
 						return;
 
-					// If the device whose id equals Client is offline, this returns and leaves the
-					// menu and icon as they were.
-					if (!panel.Devices().ElementAt(panel.Devices().FindIndex(d => d.id.Equals(this.Client))).Online())
+					// If the device whose id equals Client is offline or not in the list, this returns
+					// and leaves the menu and icon as they were.
+					if (panel.Devices().Find(d => d.id.Equals(this.Client))?.Online() != true)
 						return;
 
 					connectToolStripMenuItem.Text = (!String.IsNullOrEmpty(newConnectionLabel)) ? newConnectionLabel : Resources.CONNECT_TO;

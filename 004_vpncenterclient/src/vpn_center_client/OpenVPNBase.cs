@@ -40,7 +40,7 @@ namespace vpn_center_client
 
         /// <summary>
         /// Kills every process with either image name on the machine, not only those this app
-        /// started, and waits for each one. Errors are ignored.
+        /// started, and waits for each one. Errors are ignored, each process on its own.
         /// </summary>
         public static void CloseAppendedOpenSSL()
         {
@@ -48,14 +48,12 @@ namespace vpn_center_client
             {
                 foreach (Process p in Process.GetProcessesByName(OPENSSL_IMAGE))
                 {
-                    p.Kill();
-                    p.WaitForExit();
+                    try { p.Kill(); p.WaitForExit(); } catch { }
                 }
 
                 foreach (Process p in Process.GetProcessesByName(OPENSSL_NAME))
                 {
-                    p.Kill();
-                    p.WaitForExit();
+                    try { p.Kill(); p.WaitForExit(); } catch { }
                 }
             }
             catch { }
@@ -81,12 +79,13 @@ namespace vpn_center_client
 
                 if (Args.Length > 0) { startInfo.Arguments = Args; }
 
-                System.Diagnostics.Process client = System.Diagnostics.Process.Start(startInfo);
+                using (System.Diagnostics.Process client = System.Diagnostics.Process.Start(startInfo))
+                {
+                    client.WaitForExit();
 
-                client.WaitForExit();
 
-
-                return client.ExitCode;
+                    return client.ExitCode;
+                }
             }
             catch (System.Exception e)
             {
@@ -172,9 +171,8 @@ namespace vpn_center_client
         }
 
         /// <summary>
-        /// Returns 0 on success or on an exception, Step when fn returns false, and -2 when
-        /// cancelled after success. An exception therefore looks like success and leaves only
-        /// LastError set.
+        /// Returns 0 on success, Step when fn returns false or throws (LastError then holds the
+        /// message), and -2 when cancelled after success.
         /// </summary>
         protected static int ExecProc(Func<bool> fn, string Proc, string HRProc, int Step, int Perc, BackgroundWorker Worker)
         {
@@ -199,6 +197,7 @@ namespace vpn_center_client
             {
                 LastError = ex.Message;
                 Logger.Add(LogLevel.EDEBUG, ex.Message, ex);
+                return Step;
             }
             return 0;
         }
@@ -296,8 +295,8 @@ namespace vpn_center_client
         {
             try
             {
-                ServiceController service = new ServiceController(SERVICE_NAME);
-                return service.Status;
+                using (ServiceController service = new ServiceController(SERVICE_NAME))
+                    return service.Status;
             }
             catch
             {

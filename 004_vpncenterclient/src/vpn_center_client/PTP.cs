@@ -31,6 +31,10 @@ namespace vpn_center_client
 
         public static String SaveUserConfig(Device device, Dictionary<String, String> config, String path)
         {
+            if (config.ContainsKey("ta"))
+            {
+                return SaveConfigTa(device.tag, device, config, "", path);
+            }
             return SaveConfig(device.tag, device, config, "", path);
         }
 

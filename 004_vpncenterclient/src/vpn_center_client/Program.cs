@@ -80,9 +80,10 @@ namespace vpn_center_client
 								using (StreamWriter writer = new StreamWriter(pipeClient))
 								{
 									// The message is two lines: "SHOW", then the arguments joined
-									// by single spaces. The server reads exactly these two lines.
+									// by NUL, which no argument holds. The server reads exactly
+									// these two lines.
 									writer.WriteLine("SHOW");
-									writer.WriteLine(string.Join(" ", args));
+									writer.WriteLine(string.Join("\0", args));
 									writer.Flush();
 								}
 							}
@@ -121,7 +122,8 @@ namespace vpn_center_client
 
 						if (message == "SHOW")
 						{
-							string[] args = reader.ReadLine().Split(' ');
+							string line = reader.ReadLine();
+							string[] args = (line == "") ? new string[0] : line.Split('\0');
 
 							// Show the old main window
 							ShowMainWindow(args);
@@ -163,11 +165,14 @@ namespace vpn_center_client
 					HelperLog.AppendDebugLog(MethodBase.GetCurrentMethod().ReflectedType.Name, string.Format("New args: {0}", string.Join(" ", args)));
 
 				// The cast requires the first open form to be Main. Active services are stopped
-				// before logging in with the new arguments.
+				// before logging in with the new arguments, on the form's own thread.
 				Main mainForm = (Main)Application.OpenForms[0];
-				mainForm.StopActiveVPNServices(null);
-				mainForm.AutoLogin(args);
-				mainForm.Hide();
+				mainForm.Invoke(new Action(() =>
+				{
+					mainForm.StopActiveVPNServices(null);
+					mainForm.AutoLogin(args);
+					mainForm.Hide();
+				}));
 			}
 		}
 	}

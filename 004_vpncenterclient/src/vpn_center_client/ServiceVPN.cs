@@ -28,6 +28,10 @@ namespace vpn_center_client
         /// <returns></returns>
         public static String SaveUserConfig(Dictionary<String, String> config, String path)
         {
+            if (config.ContainsKey("ta"))
+            {
+                return SaveConfigTa(config, "", path);
+            }
             return SaveConfig(config, "", path);
         }
 

@@ -85,15 +85,23 @@ namespace vpn_center_client
 
 			if (e.Result == null)
 			{
-				// The configuration is written before the start, so the service starts with the
-				// new settings.
-				PTP.SaveServiceConfigAuto(_connect_devices, _connect);
-				OpenVPNBase.StartService();
-				HelperDialog.InfoDialog(Properties.Resources.SERVIZIO_INSTALLATO);
+				try
+				{
+					// The configuration is written before the start, so the service starts with the
+					// new settings.
+					PTP.SaveServiceConfigAuto(_connect_devices, _connect);
+					OpenVPNBase.StartService();
+					HelperDialog.InfoDialog(Properties.Resources.SERVIZIO_INSTALLATO);
+				}
+				catch (Exception ex)
+				{
+					HelperDialog.ErrorDialog(string.Format("ERROR: {0}", ex.Message), ex);
+					Logger.Add(LogLevel.ERROR, string.Format("OPENVPN SERVICE ERROR [{0}]", ex.Message), ex);
+				}
 			}
 			else
 			{
-				HelperDialog.ErrorDialog(string.Format("ERROR: {0}", ((Exception)e.Result).Message, ((Exception)e.Result)));
+				HelperDialog.ErrorDialog(string.Format("ERROR: {0}", ((Exception)e.Result).Message), (Exception)e.Result);
 				Logger.Add(LogLevel.ERROR, string.Format("OPENVPN SERVICE ERROR [{0}]", ((Exception)e.Result).Message), (Exception)e.Result);
 			}
 		}
@@ -163,15 +171,14 @@ namespace vpn_center_client
 			try
 			{
 				// The install order is to set the start mode, stop the service, then connect on
-				// the worker. The configuration is saved and the service started only in the
-				// completion handler.
+				// the worker. The configuration is saved, the service started and the install
+				// reported only in the completion handler.
 				OpenVPNBase.ChangeServiceStartMode();
 				OpenVPNBase.StopService();
 
 				this._connect_devices = new Device() { id = "SINGLE-LAN", tag = "SINGLE-LAN" };
 				Worker worker = new Worker(new DoWorkEventHandler(this.worker_connect_DoWork), null, new RunWorkerCompletedEventHandler(this.worker_connect_RunWorkerCompleted), false);
 				worker.Run(null);
-				HelperDialog.InfoDialog(Properties.Resources.SERVIZIO_INSTALLATO);
 			}
 			catch (Exception ex)
 			{

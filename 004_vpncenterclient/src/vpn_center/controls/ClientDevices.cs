@@ -125,17 +125,17 @@ namespace vpn_center.controls
             else if (e.Result != null)
             {
                 DisableTimer();
-                it.dratefen.utility.HelperDialog.ErrorDialog(String.Format("ERROR: {0}", ((Exception)e.Result).Message, (Exception)e.Result));
+                it.dratefen.utility.HelperDialog.ErrorDialog(String.Format("ERROR: {0}", ((Exception)e.Result).Message), (Exception)e.Result);
                 Logging.Dump(((Exception)e.Result).Message, (Exception)e.Result);
             }
             else
             {
-                // EnableTimer runs after Autoconnect, so it re-enables the timer even when
-                // Autoconnect has just disabled it to start a connection.
+                // EnableTimer runs before Autoconnect, so a connection that Autoconnect starts keeps
+                // the timer off until it completes.
                 if (this.ConnectedDevice == null)
                 {
-                    Autoconnect();
                     EnableTimer();
+                    Autoconnect();
                 }
                 else
                 {
@@ -188,7 +188,7 @@ namespace vpn_center.controls
             }
             else
             {
-                it.dratefen.utility.HelperDialog.ErrorDialog(String.Format("ERROR: {0}", ((Exception)e.Result).Message, (Exception)e.Result));
+                it.dratefen.utility.HelperDialog.ErrorDialog(String.Format("ERROR: {0}", ((Exception)e.Result).Message), (Exception)e.Result);
                 Logging.Dump(((Exception)e.Result).Message, (Exception)e.Result);
             }
         }
@@ -211,7 +211,7 @@ namespace vpn_center.controls
             EnableTimer();
             if (e.Result != null)
             {
-                it.dratefen.utility.HelperDialog.ErrorDialog(String.Format("ERROR: {0}", ((Exception)e.Result).Message, (Exception)e.Result));
+                it.dratefen.utility.HelperDialog.ErrorDialog(String.Format("ERROR: {0}", ((Exception)e.Result).Message), (Exception)e.Result);
                 Logging.Dump(((Exception)e.Result).Message, (Exception)e.Result);
             }
         }

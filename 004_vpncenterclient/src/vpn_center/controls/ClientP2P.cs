@@ -96,7 +96,7 @@ namespace vpn_center.controls
                 // If Disconnect nulls device mid-wait, the loop exits early with waiting under the
                 // timeout, so PingOk is set true; RunWorkerCompleted then sees the null device and
                 // marks the list not connected.
-                while (device != null && !device.PingTest() && waiting < timeout)
+                while (device?.PingTest() == false && waiting < timeout)
                     waiting = (DateTime.Now.ToLocalTime() - s).TotalSeconds;
 
                 // Exceptions land in e.Result instead of being thrown, so the completion handler
@@ -136,7 +136,7 @@ namespace vpn_center.controls
             }
             if (e.Result != null)
             {
-                HelperDialog.ErrorDialog(string.Format("ERROR: {0}", ((Exception)e.Result).Message, (Exception)e.Result), null);
+                HelperDialog.ErrorDialog(string.Format("ERROR: {0}", ((Exception)e.Result).Message), (Exception)e.Result);
                 vpn_center_client.Logging.Dump(((Exception)e.Result).Message, (Exception)e.Result);
             }
         }
@@ -276,7 +276,7 @@ namespace vpn_center.controls
 
             HelperLog.AppendInfoLog("OVPN", string.Format("Connecting to VPN Device {0}...", device.tag));
             // The refresh timer stays off until ping succeeds or Disconnect turns it back on; the
-            // export and offline paths leave it off.
+            // export and offline paths, which hold no device, turn it back on.
             ClientDevices.DisableTimer();
 
             if (e.mode == 2)
@@ -287,6 +287,7 @@ namespace vpn_center.controls
                     HelperDialog.InfoDialog(string.Format(vpn_center_client.Properties.Resources.EXPORT_OK, folderBrowser.SelectedPath));
                 }
                 device = null;
+                ClientDevices.EnableTimer();
                 return;
             }
 
@@ -294,6 +295,7 @@ namespace vpn_center.controls
             {
                 HelperDialog.ErrorDialog(vpn_center_client.Properties.Resources.DEVICE_NOT_CONNECTED, null);
                 device = null;
+                ClientDevices.EnableTimer();
                 return;
             }
 

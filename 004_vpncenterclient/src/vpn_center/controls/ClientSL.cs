@@ -199,18 +199,27 @@ namespace vpn_center.controls
 
         /// <summary>
         /// Service settings are saved and the service started only if Connect ran without error; on
-        /// error it is reported, logged and rethrown.
+        /// error it is reported, logged and rethrown. A failure to save or start is reported and
+        /// logged.
         /// </summary>
         private void worker_connect_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
             if (e.Result == null)
             {
-                vpn_center_client.PTP.SaveServiceConfigAuto(device, this.config);
-                vpn_center_client.OpenVPNBase.StartService();
+                try
+                {
+                    vpn_center_client.PTP.SaveServiceConfigAuto(device, this.config);
+                    vpn_center_client.OpenVPNBase.StartService();
+                }
+                catch (Exception ex)
+                {
+                    HelperDialog.ErrorDialog(string.Format("ERROR: {0}", ex.Message), ex);
+                    it.dratefen.logger.Logger.Add(it.dratefen.logger.LogLevel.error, string.Format("OPENVPN SERVICE ERROR [{0}]", ex.Message), ex);
+                }
             }
             else
             {
-                HelperDialog.ErrorDialog(string.Format("ERROR: {0}", ((Exception)e.Result).Message, (Exception)e.Result), null);
+                HelperDialog.ErrorDialog(string.Format("ERROR: {0}", ((Exception)e.Result).Message), (Exception)e.Result);
                 it.dratefen.logger.Logger.Add(it.dratefen.logger.LogLevel.error, string.Format("OPENVPN SERVICE ERROR [{0}]", ((Exception)e.Result).Message), (Exception)e.Result);
                 throw new Exception(string.Format("ERROR: {0}", ((Exception)e.Result).Message));
             }
