@@ -95,7 +95,7 @@ namespace vpn_center_client
 				}
 				catch (Exception ex)
 				{
-					HelperDialog.ErrorDialog(string.Format("ERROR: {0}", ex.Message), ex);
+					HelperDialog.ErrorDialog(string.Format("ERROR: {0}", ex.Message));
 					Logger.Add(LogLevel.ERROR, string.Format("OPENVPN SERVICE ERROR [{0}]", ex.Message), ex);
 				}
 			}

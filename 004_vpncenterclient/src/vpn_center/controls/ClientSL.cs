@@ -213,7 +213,7 @@ namespace vpn_center.controls
                 }
                 catch (Exception ex)
                 {
-                    HelperDialog.ErrorDialog(string.Format("ERROR: {0}", ex.Message), ex);
+                    HelperDialog.ErrorDialog(string.Format("ERROR: {0}", ex.Message), null);
                     it.dratefen.logger.Logger.Add(it.dratefen.logger.LogLevel.error, string.Format("OPENVPN SERVICE ERROR [{0}]", ex.Message), ex);
                 }
             }
