@@ -161,6 +161,9 @@ namespace Tests
             try
             {
                 Environment.CurrentDirectory = Path.Combine(BoxFixture.Root, "stubs");
+                // The box takes this login; else the login dialog would wait for a user.
+                BoxFixture.Login("127.0.0.1:18446", "user1", "user1");
+                VPNBox.Init();
                 main = new Main(new[] { "127.0.0.1:18446", "user1", "user1", "350000000000009" });
                 // Its forms put back Mono's own context, as in the tray Connect test: the login's
                 // reload runs again, finds no such device, and the user closes that message.

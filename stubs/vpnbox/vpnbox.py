@@ -386,12 +386,13 @@ AUTHORITY = os.path.join(os.path.dirname(os.path.abspath(__file__)), "ca")
 
 
 def authority():
-    """The local authority's certificate and key, made on first use."""
+    """The local authority's certificate and key, made on first use. Its name is its own: Mono's
+    store files an authority under its name's hash."""
     cert, key = os.path.join(AUTHORITY, "ca.pem"), os.path.join(AUTHORITY, "ca.key")
     if not os.path.isfile(cert):
         os.makedirs(AUTHORITY, exist_ok=True)
         subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
-                        "-subj", "/CN=VPN Box stand-in authority", "-addext", "basicConstraints=critical,CA:TRUE",
+                        "-subj", "/CN=VPN Box stand-in authority " + os.urandom(4).hex(), "-addext", "basicConstraints=critical,CA:TRUE",
                         "-addext", "keyUsage=critical,keyCertSign,cRLSign", "-keyout", key, "-out", cert],
                        check=True, capture_output=True)
     return cert, key
