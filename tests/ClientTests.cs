@@ -155,6 +155,7 @@ namespace Tests
         [Fact]
         public void TrayMenuRefreshesWhenTheChosenDeviceIsNotInTheList()
         {
+            const string host = "127.0.0.1:18446";
             var owned = StartOwnBox(18446);
             string cwd = Environment.CurrentDirectory;
             Main main = null;
@@ -162,9 +163,9 @@ namespace Tests
             {
                 Environment.CurrentDirectory = Path.Combine(BoxFixture.Root, "stubs");
                 // The box takes this login; else the login dialog would wait for a user.
-                BoxFixture.Login("127.0.0.1:18446", "user1", "user1");
+                BoxFixture.Login(host, "user1", "user1");
                 VPNBox.Init();
-                main = new Main(new[] { "127.0.0.1:18446", "user1", "user1", "350000000000009" });
+                main = new Main(new[] { host, "user1", "user1", "350000000000009" });
                 // Its forms put back Mono's own context, as in the tray Connect test: the login's
                 // reload runs again, finds no such device, and the user closes that message.
                 SynchronizationContext.SetSynchronizationContext(new PoolLoop());
@@ -177,24 +178,24 @@ namespace Tests
                 PoolLoop.Run(() =>
                 {
                     main.StopActiveVPNServices(null);
-                    main.AutoLogin(new[] { "127.0.0.1:18446", "user1", "user1", "350000000000001" });
+                    main.AutoLogin(new[] { host, "user1", "user1", "350000000000001" });
                 });
                 var devices = ((vpn_center.controls.ClientP2P)main.panel).ClientDevices;
                 SynchronizationContext.SetSynchronizationContext(new PoolLoop());
                 devices.Reload();
                 Wait(() => main.panel.IsConnected());
                 devices.DisableTimer();
-                BoxFixture.Login("127.0.0.1:18446", "supervisor", "admin");
+                BoxFixture.Login(host, "supervisor", "admin");
                 VPNBox.GroupDisassociate("1/1");
-                BoxFixture.Login("127.0.0.1:18446", "user1", "user1");
+                BoxFixture.Login(host, "user1", "user1");
                 devices.Reload();
                 Wait(() => main.panel.Devices().Count == 1);
                 PoolLoop.Run(() => main.UpdateConnectionData());
 
                 // Back in the group, so that it is released at the end.
-                BoxFixture.Login("127.0.0.1:18446", "supervisor", "admin");
+                BoxFixture.Login(host, "supervisor", "admin");
                 VPNBox.GroupAssociate(1, "1");
-                BoxFixture.Login("127.0.0.1:18446", "user1", "user1");
+                BoxFixture.Login(host, "user1", "user1");
             }
             finally
             {
