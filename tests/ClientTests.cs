@@ -103,7 +103,7 @@ namespace Tests
             const string host = "127.0.0.1:18447";
             var owned = StartOwnBox(18447);
             var program = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", string.Format("\"{0}\" {1} user1 user1 350000000000001",
-                Path.Combine(BoxFixture.Root, "004_vpncenterclient", "bin", "Debug", "net48", "vpn_center_client.exe"), host))
+                Path.Combine(BoxFixture.Root, "vpn_center_client", "bin", "Debug", "net48", "vpn_center_client.exe"), host))
             {
                 WorkingDirectory = Path.Combine(BoxFixture.Root, "stubs"),
                 UseShellExecute = false,
