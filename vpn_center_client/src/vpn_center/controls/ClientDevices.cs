@@ -277,9 +277,9 @@ namespace vpn_center.controls
             }
             else
             {
-                // Connects only when the device is online and its status is 2. Otherwise it shows
+                // Connects only when the device is online and configured. Otherwise it shows
                 // an error with the device imei.
-                if (device.Online() && device.status == 2)
+                if (device.Online() && device.status == it.dratefen.vpnbox.api.VPNBOX.DEVICE_STATUS_CONFIGURED)
                 {
                     _connected_device = device;
                     Connect();

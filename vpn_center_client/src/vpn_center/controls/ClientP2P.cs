@@ -89,7 +89,7 @@ namespace vpn_center.controls
             try
             {
                 vpn_center_client.ConnectionManager.MessageTry(string.Format("Waiting for PING"), 5000);
-                int timeout = 120;
+                int timeout = VPNBOX.DEVICE_PING_TIMEOUT;
                 double waiting = 0;
                 DateTime s = DateTime.Now.ToLocalTime();
 

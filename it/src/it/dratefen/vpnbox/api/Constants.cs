@@ -18,8 +18,7 @@ namespace it.dratefen.vpnbox.api
         public const string SUPERVISOR = "supervisor";
 
         /// <summary>
-        /// Largest tolerated clock gap between client and server; the unit is not fixed here, so
-        /// check the caller before changing it.
+        /// Largest tolerated clock gap between client and server, in minutes (VPNBox.TimeNotSync).
         /// </summary>
         public const int MAX_CLIENT_SERVER_TIME_DIFFERENCE = 2;
         
@@ -72,8 +71,8 @@ namespace it.dratefen.vpnbox.api
         public const string DEFAULT_DEVICE_NETMASK = "255.255.255.0";
 
         /// <summary>
-        /// Seen and ping windows are plain integers with no unit attached; the upgrade window is
-        /// longer, giving a device more time while it is upgrading.
+        /// Seen and ping windows in seconds (Device.Online, the Point-to-Point ping wait); the
+        /// upgrade window is longer, giving a device more time while it is upgrading.
         /// </summary>
         public const int DEVICE_SEEN_TIMEOUT = 180;
         public const int DEVICE_PING_TIMEOUT = 120;
@@ -104,8 +103,8 @@ namespace it.dratefen.vpnbox.api
 
 
         /// <summary>
-        /// These codes follow WebExceptionStatus members but start at 1 with a different order, so
-        /// map them by name rather than casting the enum value.
+        /// These codes are the WebExceptionStatus values that ApiParser.http passes on as
+        /// httpstatus; VPNBox.checkError names them.
         /// </summary>
         public const int WEBREQ_NAME_RESOLUTION_FAILURE = 1;	//The server name could not be resolved.
         public const int WEBREQ_CONNECT_FAILURE = 2;            //A connection with the server could not be established.

@@ -133,9 +133,9 @@ namespace it.dratefen.vpnbox.api
 
             r = jsonResponse<apiGenericDictionary>(ApiParser.Call(API_METHOD.CLIENT_MODE, null, ""));
             Name = r.data["name"];
-            Client = r.data["permission"] == "2";
-            P2P = r.data["mode"] == "1";
-            Configured = r.data["mode"] != "0";
+            Client = r.data["permission"] == VPNBOX.CLIENT_PERMISSION;
+            P2P = r.data["mode"] == VPNBOX.MODE_P2P;
+            Configured = r.data["mode"] != VPNBOX.MODE_NEW;
             Version = r.data["version"];
             Model = r.data["model"];
             MAC = r.data["mac"];
@@ -226,26 +226,26 @@ namespace it.dratefen.vpnbox.api
         {
             switch (code)
             {
-                case 1: return string.Format("Name resolution failure [{0}]", code);
-                case 2: return string.Format("Connection failure [{0}]", code);
-                case 3: return string.Format("The remote server has not received a full response [{0}]", code);
-                case 4: return string.Format("The remote server has not received a full request [{0}]", code);
-                case 5: return string.Format("Connection from pipeline closed before the response [{0}]", code);
-                case 6: return string.Format("Request canceled [{0}]", code);
-                case 7: return string.Format("Authentication failed [{0}]", code);
-                case 8: return string.Format("Connection closed [{0}]", code);
-                case 9: return string.Format("Not possible to validate the certificate [{0}]", code);
-                case 10: return string.Format("Error in setting the SSL connection [{0}]", code);
-                case 11: return string.Format("Not valid HTTP response [{0}]", code);
-                case 12: return string.Format("A connection with keep alive was unexpectedly closed [{0}]", code);
-                case 13: return string.Format("Internal request still pending [{0}]", code);
-                case 14: return string.Format("No response until the timeout [{0}]", code);
-                case 15: return string.Format("Host name not resolved by DNS [{0}]", code);
-                case 16: return string.Format("Unknown execution error [{0}]", code);
-                case 17: return string.Format("Message length limit reached [{0}]", code);
-                case 18: return string.Format("Cache value not found [{0}]", code);
-                case 19: return string.Format("Request blocked by the cache policy [{0}]", code);
-                case 20: return string.Format("Request blocked by proxy [{0}]", code);
+                case VPNBOX.WEBREQ_NAME_RESOLUTION_FAILURE: return string.Format("Name resolution failure [{0}]", code);
+                case VPNBOX.WEBREQ_CONNECT_FAILURE: return string.Format("Connection failure [{0}]", code);
+                case VPNBOX.WEBREQ_RECEIVE_FAILURE: return string.Format("The remote server has not received a full response [{0}]", code);
+                case VPNBOX.WEBREQ_SEND_FAILURE: return string.Format("The remote server has not received a full request [{0}]", code);
+                case VPNBOX.WEBREQ_PIPELINE_FAILURE: return string.Format("Connection from pipeline closed before the response [{0}]", code);
+                case VPNBOX.WEBREQ_REQUEST_CANCELED: return string.Format("Request canceled [{0}]", code);
+                case VPNBOX.WEBREQ_PROTOCOL_ERROR: return string.Format("Authentication failed [{0}]", code);
+                case VPNBOX.WEBREQ_CONNECTION_CLOSED: return string.Format("Connection closed [{0}]", code);
+                case VPNBOX.WEBREQ_TRUST_FAILURE: return string.Format("Not possible to validate the certificate [{0}]", code);
+                case VPNBOX.WEBREQ_SECURE_CHANNEL_FAILURE: return string.Format("Error in setting the SSL connection [{0}]", code);
+                case VPNBOX.WEBREQ_SERVER_PROTOCOL_VIOLATION: return string.Format("Not valid HTTP response [{0}]", code);
+                case VPNBOX.WEBREQ_KEEP_ALIVE_FAILURE: return string.Format("A connection with keep alive was unexpectedly closed [{0}]", code);
+                case VPNBOX.WEBREQ_PENDING: return string.Format("Internal request still pending [{0}]", code);
+                case VPNBOX.WEBREQ_TIMEOUT: return string.Format("No response until the timeout [{0}]", code);
+                case VPNBOX.WEBREQ_PROXY_NAME_RESOLUTION_FAILURE: return string.Format("Host name not resolved by DNS [{0}]", code);
+                case VPNBOX.WEBREQ_UNKNOWN_ERROR: return string.Format("Unknown execution error [{0}]", code);
+                case VPNBOX.WEBREQ_MESSAGE_LENGTH_LIMIT_EXCEEDED: return string.Format("Message length limit reached [{0}]", code);
+                case VPNBOX.WEBREQ_CACHE_ENTRY_NOT_FOUND: return string.Format("Cache value not found [{0}]", code);
+                case VPNBOX.WEBREQ_REQUEST_PROHIBITED_BY_CACHE_POLICY: return string.Format("Request blocked by the cache policy [{0}]", code);
+                case VPNBOX.WEBREQ_REQUEST_PROHIBITED_BY_PROXY: return string.Format("Request blocked by proxy [{0}]", code);
                 default: return string.Format("Unknown execution error [{0}]", code);
             }
         }
@@ -257,13 +257,13 @@ namespace it.dratefen.vpnbox.api
         {
             switch (code)
             {
-                case 0: return;
-                case 1: throw new Exception(string.Format("General execution error [{0}]", code));
-                case 2: throw new Exception(string.Format("Error, invalid data sent [{0}]", code));
-                case 3: throw new Exception(string.Format("Error, authentication fail [{0}]", code));
-                case 4: throw new Exception(string.Format("Error, insufficient permission [{0}]", code));
-                case 5: throw new Exception(string.Format("Error, database error [{0}]", code));
-                case 6: throw new Exception(string.Format("Error, record not found [{0}]", code));
+                case VPNBOX.EXIT_SUCCESS: return;
+                case VPNBOX.RETURN_ERROR: throw new Exception(string.Format("General execution error [{0}]", code));
+                case VPNBOX.RETURN_INVALID_DATA: throw new Exception(string.Format("Error, invalid data sent [{0}]", code));
+                case VPNBOX.RETURN_AUTHENTICATION_FAILED: throw new Exception(string.Format("Error, authentication fail [{0}]", code));
+                case VPNBOX.RETURN_INSUFFICIENT_PERMISSION: throw new Exception(string.Format("Error, insufficient permission [{0}]", code));
+                case VPNBOX.RETURN_QUERY_ERROR: throw new Exception(string.Format("Error, database error [{0}]", code));
+                case VPNBOX.RETURN_RECORD_NOT_FOUND: throw new Exception(string.Format("Error, record not found [{0}]", code));
                 default: throw new Exception(string.Format("Execution error [{0}]", code));
             }
         }
@@ -343,7 +343,7 @@ namespace it.dratefen.vpnbox.api
                 Logger.Add(LogLevel.Info, "DEVICE PASSWORD...");
                 d.Clear();
                 d.Add("password", EncodePassword(device));
-                checkResponse(jsonResponse<apiGeneric>(ApiParser.Call(API_METHOD.UPDATE_USER, d, "device")).response);
+                checkResponse(jsonResponse<apiGeneric>(ApiParser.Call(API_METHOD.UPDATE_USER, d, VPNBOX.DEVICE)).response);
             }
 
             if (password.Length > 0)
@@ -352,7 +352,7 @@ namespace it.dratefen.vpnbox.api
 
                 d.Clear();
                 d.Add("password", EncodePassword(password));
-                checkResponse(jsonResponse<apiGeneric>(ApiParser.Call(API_METHOD.UPDATE_USER, d, "supervisor")).response);
+                checkResponse(jsonResponse<apiGeneric>(ApiParser.Call(API_METHOD.UPDATE_USER, d, VPNBOX.SUPERVISOR)).response);
             }
 
             Client = false;
@@ -937,7 +937,7 @@ namespace it.dratefen.vpnbox.api
         }
         public static bool TimeNotSync()
         {
-            return DATETIME != null && DATETIME != "UNKNOWN" && ServerTimeDiff() > 2;
+            return DATETIME != null && DATETIME != "UNKNOWN" && ServerTimeDiff() > VPNBOX.MAX_CLIENT_SERVER_TIME_DIFFERENCE;
         }
 
 
@@ -955,7 +955,7 @@ namespace it.dratefen.vpnbox.api
 
         public static bool CanUpgradeDevices()
         {
-            var min = new Version("1.2.1.0");
+            var min = new Version(VPNBOX.DEVICE_UPGRADE_MINIMUM_VERSION);
             var current = new Version(Version);
             return (current.CompareTo(min) > -1);
         }

@@ -172,8 +172,8 @@ namespace it.dratefen.vpnbox.api
                 req.Timeout = POST_TIMEOUT;
                 req.ContentType = "application/json";
                 req.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
-                req.Headers.Add("vpn-box-username", ConnectionManager.Username);
-                req.Headers.Add("vpn-box-password", ConnectionManager.Password);
+                req.Headers.Add(VPNBOX.HEADER_USERNAME, ConnectionManager.Username);
+                req.Headers.Add(VPNBOX.HEADER_PASSWORD, ConnectionManager.Password);
 
                 if (data != null)
                 {
@@ -602,10 +602,10 @@ namespace it.dratefen.vpnbox.api
                 }
                 else
                 {
-                    int onlineRecency = 180;
+                    int onlineRecency = VPNBOX.DEVICE_SEEN_TIMEOUT;
 
                     if (Upgrading())
-                        onlineRecency = 3600;
+                        onlineRecency = VPNBOX.DEVICE_SEEN_UPGRADE_TIMEOUT;
 
                     DateTime deviceSeen = Convert.ToDateTime(seen).ToLocalTime();
                     return (VPNBox.LastRefresh - deviceSeen).TotalSeconds <= onlineRecency;
@@ -637,29 +637,29 @@ namespace it.dratefen.vpnbox.api
         {
             switch (status)
             {
-                case 0: return "NEW";
-                case 1: return "CONFIGURING...";
-                case 2: return "CONFIGURED";
-                case 3: return "DISABLED";
-                case 7: return "SENDING UPGRADE";
-                case 8: return "UPGRADING...";
-                case 9: return "UPGRADE FAILED";
-                case 10: return "DOWNLOADING UPGRADE";
-                case 11: return "DEVICE UPGRADE FAILED";
-                case 12: return "UPGRADE TIMEOUT";
-                case 13: return "DISCONNECTED";
+                case VPNBOX.DEVICE_STATUS_NEW: return "NEW";
+                case VPNBOX.DEVICE_STATUS_CONFIGURATION_UPDATED: return "CONFIGURING...";
+                case VPNBOX.DEVICE_STATUS_CONFIGURED: return "CONFIGURED";
+                case VPNBOX.DEVICE_STATUS_BAN: return "DISABLED";
+                case VPNBOX.DEVICE_STATUS_UPGRADE: return "SENDING UPGRADE";
+                case VPNBOX.DEVICE_STATUS_DOWNLOADED: return "UPGRADING...";
+                case VPNBOX.DEVICE_STATUS_UPGRADE_FAILED: return "UPGRADE FAILED";
+                case VPNBOX.DEVICE_STATUS_DOWNLOADING: return "DOWNLOADING UPGRADE";
+                case VPNBOX.DEVICE_STATUS_DEVICE_UPGRADE_FAILED: return "DEVICE UPGRADE FAILED";
+                case VPNBOX.DEVICE_STATUS_DEVICE_UPGRADE_TIMEOUT: return "UPGRADE TIMEOUT";
+                case VPNBOX.DEVICE_STATUS_DISCONNECTED: return "DISCONNECTED";
                 default: return "UNKNOWN";
             }
         }
 
         public bool IsConfiguring()
         {
-            return status == 1 || Upgrading();
+            return status == VPNBOX.DEVICE_STATUS_CONFIGURATION_UPDATED || Upgrading();
         }
 
         public bool Upgrading()
         {
-            return new[] { 7, 8, 10 }.Contains(status);
+            return new[] { VPNBOX.DEVICE_STATUS_UPGRADE, VPNBOX.DEVICE_STATUS_DOWNLOADED, VPNBOX.DEVICE_STATUS_DOWNLOADING }.Contains(status);
         }
 
         public bool Upgradable()
@@ -692,19 +692,19 @@ namespace it.dratefen.vpnbox.api
 
             switch (status)
             {
-                case 0: color = Color.Orange; break;
-                case 2: color = Color.ForestGreen; break;
-                case 1: color = Color.YellowGreen; break;
-                case 3: color = Color.Black; break;
-                case 7:
-                case 8:
-                case 10:
+                case VPNBOX.DEVICE_STATUS_NEW: color = Color.Orange; break;
+                case VPNBOX.DEVICE_STATUS_CONFIGURED: color = Color.ForestGreen; break;
+                case VPNBOX.DEVICE_STATUS_CONFIGURATION_UPDATED: color = Color.YellowGreen; break;
+                case VPNBOX.DEVICE_STATUS_BAN: color = Color.Black; break;
+                case VPNBOX.DEVICE_STATUS_UPGRADE:
+                case VPNBOX.DEVICE_STATUS_DOWNLOADED:
+                case VPNBOX.DEVICE_STATUS_DOWNLOADING:
                     color = Online() ? Color.YellowGreen : Color.IndianRed;
                     upgrading = true;
                     break;
-                case 9:
-                case 11:
-                case 12: color = Color.IndianRed; break;
+                case VPNBOX.DEVICE_STATUS_UPGRADE_FAILED:
+                case VPNBOX.DEVICE_STATUS_DEVICE_UPGRADE_FAILED:
+                case VPNBOX.DEVICE_STATUS_DEVICE_UPGRADE_TIMEOUT: color = Color.IndianRed; break;
             }
 
             if (!Online() && !upgrading)
@@ -719,7 +719,7 @@ namespace it.dratefen.vpnbox.api
 
         public bool Ready()
         {
-            return Online() && status == 2 ? true : false;
+            return Online() && status == VPNBOX.DEVICE_STATUS_CONFIGURED;
         }
 
 
@@ -776,7 +776,7 @@ namespace it.dratefen.vpnbox.api
         {
             try
             {
-                string address = !string.IsNullOrEmpty(vpn) ? vpn : "10.9.0.1";
+                string address = !string.IsNullOrEmpty(vpn) ? vpn : VPNBOX.DEFAULT_DEVICE_PTP_VPN_ADDRESS;
 
                 if (VPNBox.P2P)
                 {
@@ -807,10 +807,10 @@ namespace it.dratefen.vpnbox.api
             {
                 switch (mobile_sig_lvl)
                 {
-                    case -2: return "-";
-                    case -1: return "UNSUPPORTED";
-                    case 99: return "NO MODEM";
-                    case 98: return "NOT REG";
+                    case VPNBOX.DEVICE_SIGNAL_UNASSIGNED: return "-";
+                    case VPNBOX.DEVICE_SIGNAL_UNSUPPORTED: return "UNSUPPORTED";
+                    case VPNBOX.DEVICE_SIGNAL_NO_MODEM: return "NO MODEM";
+                    case VPNBOX.DEVICE_SIGNAL_NO_NET: return "NOT REG";
                     default: return string.Format("{0}/7", mobile_sig_lvl);
                 }
             }
@@ -843,7 +843,7 @@ namespace it.dratefen.vpnbox.api
 
                 foreach (var entry in io.Values)
                 {
-                    if (entry.cfg == 1)
+                    if (entry.cfg == VPNBOX.IO_LOCAL_ALARM)
                         return entry.STS();
                 }
 
@@ -856,21 +856,21 @@ namespace it.dratefen.vpnbox.api
             get
             {
                 if (io == null)
-                    return -1;
+                    return VPNBOX.IO_ALARM_NOT_PRESENT;
 
                 foreach (var entry in io.Values)
                 {
-                    if (entry.cfg == 1)
+                    if (entry.cfg == VPNBOX.IO_LOCAL_ALARM)
                         return entry.sts;
                 }
 
-                return -2;
+                return VPNBOX.IO_ALARM_NOT_CONFIG;
             }
         }
 
         public int ToAlarmIcon(string id)
         {
-            int ret = -1;
+            int ret = VPNBOX.IO_ALARM_NOT_PRESENT;
 
             if (io == null)
                 return ret;
@@ -878,7 +878,7 @@ namespace it.dratefen.vpnbox.api
             if (io.ContainsKey(id.ToUpper()))
                 return io[id.ToUpper()].sts;
 
-            return -2;
+            return VPNBOX.IO_ALARM_NOT_CONFIG;
         }
 
         public string AlarmLabel
@@ -890,7 +890,7 @@ namespace it.dratefen.vpnbox.api
 
                 foreach (var entry in io.Values)
                 {
-                    if (entry.cfg == 1)
+                    if (entry.cfg == VPNBOX.IO_LOCAL_ALARM)
                         return entry.STSToString();
                 }
 
@@ -907,7 +907,7 @@ namespace it.dratefen.vpnbox.api
 
                 foreach (var entry in io.Values)
                 {
-                    if (entry.cfg == 1)
+                    if (entry.cfg == VPNBOX.IO_LOCAL_ALARM)
                         return entry.STSToColor();
                 }
 
@@ -1008,9 +1008,9 @@ namespace it.dratefen.vpnbox.api
         {
             switch (sts)
             {
-                case 0: return false;
-                case 1: return true;
-                case 2: return false;
+                case VPNBOX.IO_ALARM_OFF: return false;
+                case VPNBOX.IO_ALARM_ON: return true;
+                case VPNBOX.IO_ALARM_NA: return false;
                 default: return false;
             }
         }
@@ -1018,9 +1018,9 @@ namespace it.dratefen.vpnbox.api
         {
             switch (sts)
             {
-                case 0: return "OFF";
-                case 1: return "ON";
-                case 2: return "-";
+                case VPNBOX.IO_ALARM_OFF: return "OFF";
+                case VPNBOX.IO_ALARM_ON: return "ON";
+                case VPNBOX.IO_ALARM_NA: return "-";
                 default: return "?";
             }
         }
@@ -1028,9 +1028,9 @@ namespace it.dratefen.vpnbox.api
         {
             switch (sts)
             {
-                case 0: return Color.ForestGreen;
-                case 1: return Color.Red;
-                case 2: return Color.Orange;
+                case VPNBOX.IO_ALARM_OFF: return Color.ForestGreen;
+                case VPNBOX.IO_ALARM_ON: return Color.Red;
+                case VPNBOX.IO_ALARM_NA: return Color.Orange;
                 default: return Color.Red;
             }
         }
@@ -1038,13 +1038,13 @@ namespace it.dratefen.vpnbox.api
         {
             switch (cfg)
             {
-                case 0: return string.Format("{0} INPUT", name);
-                case 1: return string.Format("{0} ALARM", name);
-                case 2: return string.Format("{0} CONNECTION DISABLE", name);
-                case 10: return string.Format("{0} OUTPUT", name);
-                case 11: return string.Format("{0} TOGGLE", name);
-                case 12: return string.Format("{0} VPN STATUS", name);
-                case 99: return string.Format("{0} NA", name);
+                case VPNBOX.IO_GENERAL_INPUT: return string.Format("{0} INPUT", name);
+                case VPNBOX.IO_LOCAL_ALARM: return string.Format("{0} ALARM", name);
+                case VPNBOX.IO_REMOTE_ACCESS_ENABLE: return string.Format("{0} CONNECTION DISABLE", name);
+                case VPNBOX.IO_GENERAL_OUTPUT: return string.Format("{0} OUTPUT", name);
+                case VPNBOX.IO_REMOTE_TOGGLE: return string.Format("{0} TOGGLE", name);
+                case VPNBOX.IO_REMOTE_ACCESS_ACTIVE: return string.Format("{0} VPN STATUS", name);
+                case VPNBOX.IO_INVALID_MODE: return string.Format("{0} NA", name);
                 default: return string.Format("{0} ?", name);
             }
         }
