@@ -98,8 +98,7 @@ namespace vpnbox_workspace
             String[] v = vpnbox.Split('.');
             String[] vm = version.Split('.');
             Boolean major = Convert.ToInt16(v[0]) == Convert.ToInt16(vm[0]) - 2;
-            Boolean minor = true;
-            return (major && minor) || v[0] == "2";
+            return major || v[0] == "2";
         }
     }
 }

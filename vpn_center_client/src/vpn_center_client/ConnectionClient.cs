@@ -94,7 +94,7 @@ namespace vpn_center_client
                         if (uState.EndsWith("Initialization Sequence Completed"))
                         {
                             ConnectionManager.ShowTry();
-                            ConnectionManager.MessageTry(String.Format("Connected"), 5000);
+                            ConnectionManager.MessageTry("Connected", 5000);
                             onConnect?.Invoke(null, null);
                         }
 
@@ -111,14 +111,14 @@ namespace vpn_center_client
                         // Restart
                         if (uState.Contains("Restart"))
                         {
-                            ConnectionManager.MessageTry(String.Format("Restart..."),5000);
+                            ConnectionManager.MessageTry("Restart...",5000);
                             onRestart?.Invoke(null, null);
                         }
 
                         // Retries
                         if (uState.Contains("TCP: connect to [AF_INET]") && uState.Contains("failed, will try again in"))
                         {
-                            ConnectionManager.MessageTry(String.Format("Retry..."),5000);
+                            ConnectionManager.MessageTry("Retry...",5000);
                             onError?.Invoke(null, new ErrorEventArgs() { code = 2 }); // retring
                         }
                     }
@@ -126,7 +126,7 @@ namespace vpn_center_client
                     break;
 
                 case 1: // disconnection
-                    ConnectionManager.MessageTry(String.Format("Disconnected"), 5000);
+                    ConnectionManager.MessageTry("Disconnected", 5000);
                     onDisconnect?.Invoke(null, null);
                     break;
 
@@ -167,9 +167,7 @@ namespace vpn_center_client
 
                 // Quotes are stripped from the config name so it cannot end the quoted argument
                 // early. The trailing 0 goes after the event name in the --service option.
-                string arguments = "--config \"" + (ConfigName ?? "").Replace("\"", "") + "\" --service " + VPNCLOSEEV + " 0";
-
-                startInfo.Arguments = arguments;
+                startInfo.Arguments = "--config \"" + (ConfigName ?? "").Replace("\"", "") + "\" --service " + VPNCLOSEEV + " 0";
 
                 OpenVPNProcess?.Dispose();
                 OpenVPNProcess = System.Diagnostics.Process.Start(startInfo);

@@ -179,9 +179,7 @@ namespace vpn_center_client
                 startInfo.RedirectStandardOutput = true;
                 startInfo.RedirectStandardInput = true;
 
-                string arguments = "--config \"" + (ConfigName ?? "").Replace("\"", "") + "\" --service " + SERVICEVPNCLOSEEV + " 0";
-
-                startInfo.Arguments = arguments;
+                startInfo.Arguments = "--config \"" + (ConfigName ?? "").Replace("\"", "") + "\" --service " + SERVICEVPNCLOSEEV + " 0";
 
                 // Close openssl connection remaining
                 OpenVPNBase.CloseAppendedOpenSSL();

@@ -257,7 +257,7 @@ namespace vpn_center_client
 					// fixed name.
 					connectToolStripMenuItem.Text = String.Format(Resources.CONNECTED_TO, 
 						(VPNBox.P2P) ?
-							(panel as ClientP2P).Devices().Where(d => d.id.Equals(this.Client)).FirstOrDefault()?.tag :
+							panel.Devices().Where(d => d.id.Equals(this.Client)).FirstOrDefault()?.tag :
 							"SINGLE LAN NETWORK"
 					);
 

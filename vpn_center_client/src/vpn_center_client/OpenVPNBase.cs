@@ -138,9 +138,7 @@ namespace vpn_center_client
 
         public static string PATH_CONFIG()
         {
-
-            string path = "";
-            path = Path.Combine(PATH_INSTALL(), "config");
+            string path = Path.Combine(PATH_INSTALL(), "config");
             
             if (!Directory.Exists(path)) { Directory.CreateDirectory(path); }
             
@@ -149,8 +147,7 @@ namespace vpn_center_client
 
         public static string PATH_CONFIG_AUTO()
         {
-            string path = "";
-            path = Path.Combine(PATH_INSTALL(), "config-auto");
+            string path = Path.Combine(PATH_INSTALL(), "config-auto");
 
             if (!Directory.Exists(path)) { Directory.CreateDirectory(path); }
 
@@ -237,7 +234,7 @@ namespace vpn_center_client
 
         public static bool ChangeServiceStartMode()
         {
-            Logger.Add(LogLevel.DEBUG, String.Format("CHANGING OPENVPN SERVICE START MODE"), null);
+            Logger.Add(LogLevel.DEBUG, "CHANGING OPENVPN SERVICE START MODE", null);
 
             // sc needs a space after "start=".
             if (Exec("sc", String.Format("config {0} start= auto", SERVICE_NAME_SHORT)) == 0) { return true; }
@@ -247,7 +244,7 @@ namespace vpn_center_client
 
         public static bool ChangeServiceStartManual()
         {
-            Logger.Add(LogLevel.DEBUG, String.Format("CHANGING OPENVPN SERVICE START MODE"), null);
+            Logger.Add(LogLevel.DEBUG, "CHANGING OPENVPN SERVICE START MODE", null);
 
             if (Exec("sc", String.Format("config {0} start= manual", SERVICE_NAME_SHORT)) == 0) { return true; }
 
@@ -256,7 +253,7 @@ namespace vpn_center_client
 
         public static bool StartService()
         {
-            Logger.Add(LogLevel.DEBUG, String.Format("STARTING OPENVPN SERVICE"), null);
+            Logger.Add(LogLevel.DEBUG, "STARTING OPENVPN SERVICE", null);
 
             ServiceController service = new ServiceController(SERVICE_NAME);
 
@@ -276,7 +273,7 @@ namespace vpn_center_client
 
         public static bool StopService()
         {
-            Logger.Add(LogLevel.DEBUG, String.Format("STOPPING OPENVPN SERVICE"), null);
+            Logger.Add(LogLevel.DEBUG, "STOPPING OPENVPN SERVICE", null);
 
             ServiceController service = new ServiceController(SERVICE_NAME);
 
@@ -307,7 +304,7 @@ namespace vpn_center_client
    
         public static bool RestartService()
         {
-            Logger.Add(LogLevel.DEBUG, String.Format("RESTARTING OPENVPN SERVICE"), null);
+            Logger.Add(LogLevel.DEBUG, "RESTARTING OPENVPN SERVICE", null);
 
             ServiceController service = new ServiceController(SERVICE_NAME);
 
@@ -319,7 +316,7 @@ namespace vpn_center_client
 
             // to be sure sequence is Stopped => Start	
             // Stop first
-            Logger.Add(LogLevel.DEBUG, String.Format("STOPPING OPENVPN SERVICE"), null);
+            Logger.Add(LogLevel.DEBUG, "STOPPING OPENVPN SERVICE", null);
             try
             {
                 // Errors are ignored so the start step still runs when the service was already
@@ -335,7 +332,7 @@ namespace vpn_center_client
             // Timeout passing as parameter considering the previous time spent (like make as single process)
             timeout = TimeSpan.FromMilliseconds(SERVICE_CMD_TIMEOUT - (tickCurrent - tickStart));
 
-            Logger.Add(LogLevel.DEBUG, String.Format("STARTING OPENVPN SERVICE"), null);
+            Logger.Add(LogLevel.DEBUG, "STARTING OPENVPN SERVICE", null);
             service.Start();
             service.WaitForStatus(ServiceControllerStatus.Running, timeout);
 

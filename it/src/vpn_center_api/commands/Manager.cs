@@ -77,9 +77,7 @@ namespace vpn_center_api.commands
         /// </summary>
         private Command getCommand(string id)
         {
-            var collection = Model.Collection.Where(item => item.ID == id);
-            if(collection.Count() > 0) { return collection.First(); }
-            return null;
+            return Model.Collection.FirstOrDefault(item => item.ID == id);
         }
 
         public void UpdateCollection()

@@ -77,7 +77,7 @@ namespace vpn_center.controls
                 timerUpdate.Enabled = true;
                 if (it.dratefen.vpnbox.api.ApiParser.Debug)
                 {
-                    it.dratefen.logger.Logger.Add(it.dratefen.logger.LogLevel.DIAG, String.Format("Timer enabled"));
+                    it.dratefen.logger.Logger.Add(it.dratefen.logger.LogLevel.DIAG, "Timer enabled");
                 }
             }
         }
@@ -87,7 +87,7 @@ namespace vpn_center.controls
             timerUpdate.Enabled = false;
             if (it.dratefen.vpnbox.api.ApiParser.Debug)
             {
-                it.dratefen.logger.Logger.Add(it.dratefen.logger.LogLevel.DIAG, String.Format("Timer disabled"));
+                it.dratefen.logger.Logger.Add(it.dratefen.logger.LogLevel.DIAG, "Timer disabled");
             }
         }
 
@@ -158,7 +158,7 @@ namespace vpn_center.controls
             {
                 // _mode is always 1 by this point, because Connect sets it before starting the
                 // worker.
-                it.dratefen.logger.Logger.Add(it.dratefen.logger.LogLevel.INFO, String.Format("Connecting to {0} in {1} mode", _connected_device.id, _mode.ToString() == "1" ? "P2P" : "SL"));
+                it.dratefen.logger.Logger.Add(it.dratefen.logger.LogLevel.INFO, String.Format("Connecting to {0} in {1} mode", _connected_device.id, _mode == 1 ? "P2P" : "SL"));
                 _connect = it.dratefen.vpnbox.api.VPNBox.Connect(_connected_device.id);
             }
             catch (Exception ex)
@@ -197,7 +197,7 @@ namespace vpn_center.controls
         {
             try
             {
-                it.dratefen.logger.Logger.Add(it.dratefen.logger.LogLevel.INFO, String.Format("Disconnecting from {0} in {1} mode", _connected_device.id, _mode.ToString() == "1" ? "P2P" : "SL"));
+                it.dratefen.logger.Logger.Add(it.dratefen.logger.LogLevel.INFO, String.Format("Disconnecting from {0} in {1} mode", _connected_device.id, _mode == 1 ? "P2P" : "SL"));
                 _disconnect = it.dratefen.vpnbox.api.VPNBox.Disconnect(_connected_device.id);
             }
             catch (Exception ex)

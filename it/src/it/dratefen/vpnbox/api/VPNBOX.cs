@@ -109,7 +109,7 @@ namespace it.dratefen.vpnbox.api
         }
         public static string unBase64(string encodedString)
         {
-            if (encodedString == null || encodedString == string.Empty || encodedString == "")
+            if (string.IsNullOrEmpty(encodedString))
                 return "";
             var buffer = Convert.FromBase64String(encodedString);
             return System.Text.Encoding.UTF8.GetString(buffer);
@@ -367,7 +367,7 @@ namespace it.dratefen.vpnbox.api
         public static void GetDeviceBy(string imei)
         {
             Logger.Add(LogLevel.Info, "GET DEVICE BY IMEI...");
-            apiGenericDictionary r = jsonResponse<apiGenericDictionary>(ApiParser.Call(API_METHOD.SYSTEM_GET_DEVICE_BY, null, imei));
+            jsonResponse<apiGenericDictionary>(ApiParser.Call(API_METHOD.SYSTEM_GET_DEVICE_BY, null, imei));
         }
 
         private static string GetFromResponse(apiGenericDictionary response, string key, string def = null)
@@ -590,7 +590,7 @@ namespace it.dratefen.vpnbox.api
             {
                 throw new Exception(r.error);
             }
-            if (LoadFragment<object>("data", r.response)?.GetType().ToString() == "Newtonsoft.Json.Linq.JArray")
+            if (LoadFragment<object>("data", r.response) is JArray)
                 return jsonResponse<apiDevices>(r).data;
             else
             {
@@ -610,7 +610,7 @@ namespace it.dratefen.vpnbox.api
             {
                 throw new Exception(r.error);
             }
-            if (LoadFragment<object>("data", r.response)?.GetType().ToString() == "Newtonsoft.Json.Linq.JArray")
+            if (LoadFragment<object>("data", r.response) is JArray)
                 return jsonResponse<apiDevices>(r).data;
             else
             {
@@ -649,7 +649,7 @@ namespace it.dratefen.vpnbox.api
                 throw new Exception(r.error);
             }
             _lastcheck = DateTime.Now;
-            if (LoadFragment<object>("data", r.response)?.GetType().ToString() == "Newtonsoft.Json.Linq.JArray")
+            if (LoadFragment<object>("data", r.response) is JArray)
                 return jsonResponse<apiDevices>(r).data;
             else
             {
@@ -745,7 +745,7 @@ namespace it.dratefen.vpnbox.api
             else
             {
                 d.Add("status", ((int)device_status.ENABLED).ToString());
-                d.Add("l2", ((int)l2).ToString());
+                d.Add("l2", l2.ToString());
                 d.Add("l2_start", l2_start);
                 d.Add("l2_end", l2_end);
             }
@@ -791,7 +791,7 @@ namespace it.dratefen.vpnbox.api
                 throw new Exception(r.error);
             }
             _lastcheck = DateTime.Now;
-            if (LoadFragment<object>("data", r.response)?.GetType().ToString() == "Newtonsoft.Json.Linq.JArray")
+            if (LoadFragment<object>("data", r.response) is JArray)
                 return jsonResponse<apiDevices>(r).data;
             else
             {
@@ -836,8 +836,6 @@ namespace it.dratefen.vpnbox.api
         public static string PollingIO(string id, Dictionary<string, io> io)
         {
             Logger.Add(LogLevel.Info, "POLLING IO DEVICE...");
-
-            var parameters = new Dictionary<string, string>();
             return jsonResponse<apiGenericDictionary>(ApiParser.Call(API_METHOD.CLIENT_DEVICE_POLL_V1, null, id)).data["status"];
         }
 

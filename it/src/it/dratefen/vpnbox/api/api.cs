@@ -347,7 +347,7 @@ namespace it.dratefen.vpnbox.api
         public string default_lat { get; set; }
         public string default_lng { get; set; }
 
-        public bool HasVerData { get { return fwver != null ? true : false; } }
+        public bool HasVerData { get { return fwver != null; } }
         public bool HasLanWan { get { return ethmode == 1; } } // 1:LANWAN 0:SWITCH
         public bool HasL2 { get { return HasLanWan && fwver != null; } }
         public bool HasIO { get { return io != null; } }
@@ -534,7 +534,7 @@ namespace it.dratefen.vpnbox.api
             if (prodname == "Z-PASS2" && hwver == 3)
                 return "Z-PASS2-IO";
 
-            return string.Format("NA", prodname);
+            return "NA";
         }
 
 
@@ -598,7 +598,7 @@ namespace it.dratefen.vpnbox.api
             {
                 if (mqtt)
                 {
-                    return mqttConnected ? true : false;
+                    return mqttConnected;
                 }
                 else
                 {
@@ -626,7 +626,7 @@ namespace it.dratefen.vpnbox.api
         }
         public bool UseLocalAddress()
         {
-            return Convert.ToBoolean(bridge);
+            return bridge;
         }
         public DateTime Seen()
         {
@@ -826,7 +826,7 @@ namespace it.dratefen.vpnbox.api
                 DateTime conn_last_reconnect_date = ConvertDate(conn_last_reconnect);
 
                 if (conn_uptime > 1440)
-                    upstringconv = Math.Floor((double)(conn_uptime / 1440)).ToString().PadLeft(2, '0') + ":" + upstringconv;
+                    upstringconv = (conn_uptime / 1440).ToString().PadLeft(2, '0') + ":" + upstringconv;
 
                 return string.Format("Last {0}, N {2} (up {1})", conn_last_reconnect == null ? "never " : conn_last_reconnect_date.ToString(), upstringconv, conn_recconnect_count);
             }
@@ -870,10 +870,8 @@ namespace it.dratefen.vpnbox.api
 
         public int ToAlarmIcon(string id)
         {
-            int ret = VPNBOX.IO_ALARM_NOT_PRESENT;
-
             if (io == null)
-                return ret;
+                return VPNBOX.IO_ALARM_NOT_PRESENT;
 
             if (io.ContainsKey(id.ToUpper()))
                 return io[id.ToUpper()].sts;
@@ -922,7 +920,7 @@ namespace it.dratefen.vpnbox.api
                 if (io == null)
                     return false;
 
-                return io.Count > 0 ? true : false;
+                return io.Count > 0;
             }
         }
 
@@ -930,7 +928,7 @@ namespace it.dratefen.vpnbox.api
         {
             get
             {
-                return HasIOPorts && io.ContainsKey("gps") ? true : false;
+                return HasIOPorts && io.ContainsKey("gps");
             }
         }
 
