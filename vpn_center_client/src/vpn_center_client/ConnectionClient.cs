@@ -93,8 +93,8 @@ namespace vpn_center_client
                         // Warming Start Up
                         if (uState.EndsWith("Initialization Sequence Completed"))
                         {
-                            ConnectionManager.ShowTry();
-                            ConnectionManager.MessageTry("Connected", 5000);
+                            ConnectionManager.ShowTray();
+                            ConnectionManager.MessageTray("Connected", 5000);
                             onConnect?.Invoke(null, null);
                         }
 
@@ -105,20 +105,20 @@ namespace vpn_center_client
                             // driver was told to set.
                             Regex r = new Regex("\\b\\d{1,3}\\.\\d{1,3}\\.\\d{1,3}\\.\\d{1,3}\\b");
                             ip_addr = r.Matches(uState)[0].Value;
-                            ConnectionManager.MessageTry(String.Format("IP {0}", ip_addr), 5000);
+                            ConnectionManager.MessageTray(String.Format("IP {0}", ip_addr), 5000);
                         }
                         
                         // Restart
                         if (uState.Contains("Restart"))
                         {
-                            ConnectionManager.MessageTry("Restart...",5000);
+                            ConnectionManager.MessageTray("Restart...",5000);
                             onRestart?.Invoke(null, null);
                         }
 
                         // Retries
                         if (uState.Contains("TCP: connect to [AF_INET]") && uState.Contains("failed, will try again in"))
                         {
-                            ConnectionManager.MessageTry("Retry...",5000);
+                            ConnectionManager.MessageTray("Retry...",5000);
                             onError?.Invoke(null, new ErrorEventArgs() { code = 2 }); // retring
                         }
                     }
@@ -126,12 +126,12 @@ namespace vpn_center_client
                     break;
 
                 case 1: // disconnection
-                    ConnectionManager.MessageTry("Disconnected", 5000);
+                    ConnectionManager.MessageTray("Disconnected", 5000);
                     onDisconnect?.Invoke(null, null);
                     break;
 
                 case 2: // error exit or failed start
-                    ConnectionManager.HideTry();
+                    ConnectionManager.HideTray();
                     onError?.Invoke(null, new ErrorEventArgs() { code = 1 }); // other errors
                     break;
 

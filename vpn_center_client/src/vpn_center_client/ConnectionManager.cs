@@ -31,19 +31,19 @@ namespace vpn_center_client
             Main.HideStatus();
         }
 
-        public static void ShowTry()
+        public static void ShowTray()
         {
-            Main.ShowTry();
+            Main.ShowTray();
         }
 
-        public static void HideTry()
+        public static void HideTray()
         {
-            Main.HideTry();
+            Main.HideTray();
         }
 
-        public static void MessageTry(String message, int timeout = 5000)
+        public static void MessageTray(String message, int timeout = 5000)
         {
-            Main.MessageTry(message, timeout);
+            Main.MessageTray(message, timeout);
         }
     }
 }

@@ -115,14 +115,14 @@ namespace vpn_center_client
                             if (uState.EndsWith("Initialization Sequence Completed"))
                             {
                                 onConnect?.Invoke(null, null);
-                                ConnectionManager.MessageTry(Resources.SERVICE_VPN_CONNECTED, 5000);
+                                ConnectionManager.MessageTray(Resources.SERVICE_VPN_CONNECTED, 5000);
                             }
 
                             // Restart
                             if (uState.Contains("Restart"))
                             {
                                 onRestart?.Invoke(null, null);
-                                ConnectionManager.MessageTry(Resources.SERVICE_VPN_RESTART, 5000);
+                                ConnectionManager.MessageTray(Resources.SERVICE_VPN_RESTART, 5000);
                             }
 
                             // Retries
@@ -138,7 +138,7 @@ namespace vpn_center_client
                     if (onDisconnect != null)
                     {
                         onDisconnect.Invoke(null, null);
-                        ConnectionManager.MessageTry(Resources.SERVICE_VPN_DISCONNECT, 5000);
+                        ConnectionManager.MessageTray(Resources.SERVICE_VPN_DISCONNECT, 5000);
                     }
                     break;
 

@@ -204,11 +204,11 @@ namespace vpn_center_client
 		{
 		}
 
-		public void ShowTry()
+		public void ShowTray()
 		{
 			if (this.InvokeRequired)
 			{
-				this.Invoke(new Action(ShowTry));
+				this.Invoke(new Action(ShowTray));
 			}
 			else
 			{
@@ -222,11 +222,11 @@ namespace vpn_center_client
 			}
 		}
 
-		public void HideTry()
+		public void HideTray()
 		{
 		}
 
-		public void MessageTry(String message, int timeout)
+		public void MessageTray(String message, int timeout)
 		{
 			notifyIcon.ShowBalloonTip(timeout, "VPN Client Communicator", message, ToolTipIcon.Info);
 			UpdateNotifyIcon(message);
@@ -349,7 +349,7 @@ namespace vpn_center_client
 		private void Main_Resize(object sender, EventArgs e)
 		{
 			// Minimising sends the window to the tray.
-			if (this.WindowState == FormWindowState.Minimized) ShowTry();
+			if (this.WindowState == FormWindowState.Minimized) ShowTray();
 		}
 
 		private void OnUpdateAvailableHandler(Object sender, OnUpdateAvailableHandlerEventArgs e)
@@ -509,11 +509,11 @@ namespace vpn_center_client
 
 			if ((panel as IVpnAsAService).InstallVpnAsAService())
 			{
-				ConnectionManager.MessageTry(Resources.SERVIZIO_INSTALLATO, 5000);
+				ConnectionManager.MessageTray(Resources.SERVIZIO_INSTALLATO, 5000);
 			}
 			else
 			{
-				ConnectionManager.MessageTry(Resources.SERVIZIO_INSTALLATO_FAIL, 5000);
+				ConnectionManager.MessageTray(Resources.SERVIZIO_INSTALLATO_FAIL, 5000);
 			}
 		}
 
@@ -521,11 +521,11 @@ namespace vpn_center_client
 		{
 			if ((panel as IVpnAsAService).UninstallVpnAsAService())
 			{
-				ConnectionManager.MessageTry(Resources.SERVIZIO_DISINSTALLATO, 5000);
+				ConnectionManager.MessageTray(Resources.SERVIZIO_DISINSTALLATO, 5000);
 			}
 			else
 			{
-				ConnectionManager.MessageTry(Resources.SERVIZIO_DISINSTALLATO_FAIL, 5000);
+				ConnectionManager.MessageTray(Resources.SERVIZIO_DISINSTALLATO_FAIL, 5000);
 			}
 		}
 
@@ -534,7 +534,7 @@ namespace vpn_center_client
 			try
 			{
 				OpenVPNBase.StartService();
-				ConnectionManager.MessageTry(Resources.SERVIZIO_AVVIATO, 5000);
+				ConnectionManager.MessageTray(Resources.SERVIZIO_AVVIATO, 5000);
 			}
 			catch(Exception ex)
 			{
@@ -548,7 +548,7 @@ namespace vpn_center_client
 			try
 			{
 				OpenVPNBase.StopService();
-				ConnectionManager.MessageTry(Resources.SERVIZIO_ARRESTATO, 5000);
+				ConnectionManager.MessageTray(Resources.SERVIZIO_ARRESTATO, 5000);
 			}
 			catch (Exception ex)
 			{
@@ -562,7 +562,7 @@ namespace vpn_center_client
 			try
 			{ 
 				OpenVPNBase.RestartService();
-				ConnectionManager.MessageTry(Resources.SERVIZIO_RIAVVIATO, 5000);
+				ConnectionManager.MessageTray(Resources.SERVIZIO_RIAVVIATO, 5000);
 			}
 			catch (Exception ex)
 			{

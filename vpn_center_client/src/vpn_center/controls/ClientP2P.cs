@@ -88,7 +88,7 @@ namespace vpn_center.controls
         {
             try
             {
-                vpn_center_client.ConnectionManager.MessageTry("Waiting for PING", 5000);
+                vpn_center_client.ConnectionManager.MessageTray("Waiting for PING", 5000);
                 int timeout = VPNBOX.DEVICE_PING_TIMEOUT;
                 double waiting = 0;
                 DateTime s = DateTime.Now.ToLocalTime();
@@ -102,8 +102,8 @@ namespace vpn_center.controls
                 // Exceptions land in e.Result instead of being thrown, so the completion handler
                 // can report them on the UI side.
                 PingOk = waiting < timeout;
-                if (PingOk) vpn_center_client.ConnectionManager.MessageTry("Ping OK", 5000);
-                else vpn_center_client.ConnectionManager.MessageTry(vpn_center_client.Properties.Resources.VPN_DEV_UNREACHABLE, 5000);
+                if (PingOk) vpn_center_client.ConnectionManager.MessageTray("Ping OK", 5000);
+                else vpn_center_client.ConnectionManager.MessageTray(vpn_center_client.Properties.Resources.VPN_DEV_UNREACHABLE, 5000);
 
             }
             catch (Exception ex)
