@@ -7,8 +7,8 @@ namespace vpn_center_client
 	class Worker : HelperWorker
 	{
 		public Worker(DoWorkEventHandler DoFunction, ProgressChangedEventHandler UpdateFunction, 
-			RunWorkerCompletedEventHandler CompeteFunction, bool useUI = true) : 
-            base(DoFunction, UpdateFunction, CompeteFunction, useUI)
+			RunWorkerCompletedEventHandler CompleteFunction, bool useUI = true) : 
+            base(DoFunction, UpdateFunction, CompleteFunction, useUI)
         {
         }
 

@@ -11,7 +11,7 @@ namespace it.dratefen.utility
         private readonly bool useUI;
 
         public HelperWorker(DoWorkEventHandler DoFunction, ProgressChangedEventHandler UpdateFunction,
-            RunWorkerCompletedEventHandler CompeteFunction, bool useUI = true)
+            RunWorkerCompletedEventHandler CompleteFunction, bool useUI = true)
         {
             this.useUI = useUI;
             worker.DoWork += DoFunction;
@@ -24,7 +24,7 @@ namespace it.dratefen.utility
             {
                 if (useUI)
                     HideWaiter();
-                CompeteFunction?.Invoke(sender, e);
+                CompleteFunction?.Invoke(sender, e);
             };
         }
 

@@ -496,17 +496,17 @@ namespace it.dratefen.vpnbox.api
         /// </summary>
         /// <param name="username"></param>
         /// <param name="password"></param>
-        /// <param name="goupid"></param>
+        /// <param name="groupid"></param>
         /// <param name="ip"></param>
         /// <param name="netmask"></param>
-        public static void UpdateUser(string username, string password, int goupid, string ip, string netmask)
+        public static void UpdateUser(string username, string password, int groupid, string ip, string netmask)
         {
             Logger.Add(LogLevel.Info, "UPDATE USER...");
 
             var d = new Dictionary<string, string>();
             if (password != "" && password != null)
                 d.Add("password", EncodePassword(password));
-            d.Add("group", goupid.ToString());
+            d.Add("group", groupid.ToString());
             d.Add("ip", ip);
             d.Add("netmask", netmask);
             jsonResponse<apiGeneric>(ApiParser.Call(API_METHOD.UPDATE_USER, d, username));
@@ -516,10 +516,10 @@ namespace it.dratefen.vpnbox.api
         /// </summary>
         /// <param name="username"></param>
         /// <param name="password"></param>
-        /// <param name="goupid"></param>
+        /// <param name="groupid"></param>
         /// <param name="ip"></param>
         /// <param name="netmask"></param>
-        public static void UsersAdd(string username, string password, int goupid, string ip, string netmask)
+        public static void UsersAdd(string username, string password, int groupid, string ip, string netmask)
         {
             Logger.Add(LogLevel.Info, "USER ADD...");
 
@@ -527,7 +527,7 @@ namespace it.dratefen.vpnbox.api
             {
                 { "username", username },
                 { "password", EncodePassword(password) },
-                { "group", goupid.ToString() },
+                { "group", groupid.ToString() },
                 { "ip", ip },
                 { "netmask", netmask }
             };
@@ -545,11 +545,11 @@ namespace it.dratefen.vpnbox.api
         /// <summary>
         /// Delete Group
         /// </summary>
-        /// <param name="goupid"></param>
-        public static void GroupDelete(int goupid)
+        /// <param name="groupid"></param>
+        public static void GroupDelete(int groupid)
         {
             Logger.Add(LogLevel.Info, "GROUP DELETE...");
-            jsonResponse<apiGeneric>(ApiParser.Call(API_METHOD.DELETE_GROUP, null, goupid.ToString()));
+            jsonResponse<apiGeneric>(ApiParser.Call(API_METHOD.DELETE_GROUP, null, groupid.ToString()));
         }
         /// <summary>
         /// Add group
@@ -565,7 +565,7 @@ namespace it.dratefen.vpnbox.api
             return Convert.ToInt32(jsonResponse<apiGenericDictionary>(ApiParser.Call(API_METHOD.ADD_GROUP, d, "")).data["id"]);
         }
         /// <summary>
-        /// Upadate group
+        /// Update group
         /// </summary>
         /// <param name="group"></param>
         /// <param name="name"></param>
@@ -576,7 +576,7 @@ namespace it.dratefen.vpnbox.api
             {
                 { "group", name }
             };
-            jsonResponse<apiGeneric>(ApiParser.Call(API_METHOD.UDPATE_GROUP, d, group.ToString()));
+            jsonResponse<apiGeneric>(ApiParser.Call(API_METHOD.UPDATE_GROUP, d, group.ToString()));
         }
         /// <summary>
         /// Devices in group
@@ -619,7 +619,7 @@ namespace it.dratefen.vpnbox.api
             }
         }
         /// <summary>
-        /// Assonciate device to group
+        /// Associate device to group
         /// </summary>
         /// <param name="group"></param>
         /// <param name="device"></param>
@@ -629,12 +629,12 @@ namespace it.dratefen.vpnbox.api
             checkResponse(jsonResponse<apiGeneric>(ApiParser.Call(API_METHOD.GROUP_ASSOCIATE, null, group.ToString() + "/" + device)).response);
         }
         /// <summary>
-        /// Delete assonciation
+        /// Delete association
         /// </summary>
-        public static void GroupDisassociate(string associantion)
+        public static void GroupDisassociate(string association)
         {
             Logger.Add(LogLevel.Info, "GROUP DISASSOCIATE...");
-            checkResponse(jsonResponse<apiGeneric>(ApiParser.Call(API_METHOD.GROUP_DIASASSOCIATE, null, associantion)).response);
+            checkResponse(jsonResponse<apiGeneric>(ApiParser.Call(API_METHOD.GROUP_DISASSOCIATE, null, association)).response);
         }
         /// <summary>
         /// Get all devices
@@ -716,7 +716,7 @@ namespace it.dratefen.vpnbox.api
         /// </summary>
         /// <param name="device"></param>
         /// <param name="ip"></param>
-        public static void DeviceUpdateConfiguration(string device, string tag, string ip, string netmask, int l2 = (int)use_l2.OFF, string l2_start = null, string l2_end = null, string descriprion = null, string lat = null, string lng = null)
+        public static void DeviceUpdateConfiguration(string device, string tag, string ip, string netmask, int l2 = (int)use_l2.OFF, string l2_start = null, string l2_end = null, string description = null, string lat = null, string lng = null)
         {
             Logger.Add(LogLevel.Info, "DEVICE UPDATE...");
             var d = new Dictionary<string, string>()
@@ -732,7 +732,7 @@ namespace it.dratefen.vpnbox.api
             //// GMAP
             if (GMAP)
             {
-                d.Add("description", descriprion);
+                d.Add("description", description);
                 d.Add("default_lat", lat);
                 d.Add("default_lng", lng);
             }

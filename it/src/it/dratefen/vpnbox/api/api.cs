@@ -82,7 +82,7 @@ namespace it.dratefen.vpnbox.api
                 return http(serveraddr + "admin/groups/" + methodparams, "DELETE", jsonData);
             else if (method == API_METHOD.ADD_GROUP)
                 return http(serveraddr + "admin/groups/" + methodparams, "POST", jsonData);
-            else if (method == API_METHOD.UDPATE_GROUP)
+            else if (method == API_METHOD.UPDATE_GROUP)
                 return http(serveraddr + "admin/groups/" + methodparams, "POST", jsonData);
 
             else if (method == API_METHOD.GROUP_DEVICES)
@@ -91,7 +91,7 @@ namespace it.dratefen.vpnbox.api
                 return http(serveraddr + "admin/groups/devices-free/" + methodparams, "GET", jsonData);
             else if (method == API_METHOD.GROUP_ASSOCIATE)
                 return http(serveraddr + "admin/groups/associate/" + methodparams, "POST", jsonData);
-            else if (method == API_METHOD.GROUP_DIASASSOCIATE)
+            else if (method == API_METHOD.GROUP_DISASSOCIATE)
                 return http(serveraddr + "admin/groups/associate/" + methodparams, "DELETE", jsonData);
 
             else if (method == API_METHOD.ALL_DEVICES)
