@@ -182,7 +182,7 @@ namespace vpn_center_client
                 startInfo.Arguments = "--config \"" + (ConfigName ?? "").Replace("\"", "") + "\" --service " + SERVICEVPNCLOSEEV + " 0";
 
                 // Close openssl connection remaining
-                OpenVPNBase.CloseAppendedOpenSSL();
+                OpenVPNBase.CloseRemainingOpenSSL();
 
                 OpenVPNProcess = System.Diagnostics.Process.Start(startInfo);
 
@@ -231,7 +231,7 @@ namespace vpn_center_client
                     OpenVPNProcess.WaitForExit(3000); // Wait 3s to close processt
                     Worker.CancelAsync();
                     SERVICEVPNCLOSEEV = "";
-                    OpenVPNBase.CloseAppendedOpenSSL();
+                    OpenVPNBase.CloseRemainingOpenSSL();
                     OpenVPNProcess.Kill();
                 }
                 catch (Exception e)
@@ -242,9 +242,10 @@ namespace vpn_center_client
         }
 
         /// <summary>
-        /// Signals the process to exit. With r true, the completion handler starts it again.
+        /// Signals the process to exit. With restartAfter true, the completion handler starts it
+        /// again.
         /// </summary>
-        public static void Stop(bool r = false)
+        public static void Stop(bool restartAfter = false)
         {
             try
             {
@@ -258,14 +259,14 @@ namespace vpn_center_client
                     stop.Set();
                 OpenVPNProcess.WaitForExit(3000); // Wait 3s to close processt
                 Worker.CancelAsync();
-                restart = r;
+                restart = restartAfter;
 
             } catch(Exception e)
             {
                 Logger.Add(LogLevel.EDEBUG, e.Message, e);
                 // A run still ending is restarted by the completion handler.
-                if (Running) restart = r;
-                else if (r) Start(configName);
+                if (Running) restart = restartAfter;
+                else if (restartAfter) Start(configName);
             }
         }
     }

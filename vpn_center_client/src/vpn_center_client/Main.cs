@@ -164,7 +164,7 @@ namespace vpn_center_client
 					svpn.ShutdownServiceVPN();
 
 				// SPEGNERE EVENTUALE OPENSSL
-				OpenVPNBase.CloseAppendedOpenSSL();
+				OpenVPNBase.CloseRemainingOpenSSL();
 
 				// CANCELLARE IL FILE PEM TEMP
 				ServiceVPN.CleanTempConfig();

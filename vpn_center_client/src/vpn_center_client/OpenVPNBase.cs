@@ -42,7 +42,7 @@ namespace vpn_center_client
         /// Kills every process with either image name on the machine, not only those this app
         /// started, and waits for each one. Errors are ignored, each process on its own.
         /// </summary>
-        public static void CloseAppendedOpenSSL()
+        public static void CloseRemainingOpenSSL()
         {
             try
             {

@@ -141,25 +141,25 @@ namespace vpn_center_client
             return fileovpn;
         }
 
-        public static void CleanTempConfig(String device)
+        public static void CleanTempConfig(String id)
         {
-            CleanOpenVPNConfig(Path.Combine(TempPath(), device));
+            CleanOpenVPNConfig(Path.Combine(TempPath(), id));
         }
 
-        public static void CleanServiceConfig(String device)
+        public static void CleanServiceConfig(String id)
         {
-            CleanOpenVPNConfig(Path.Combine(PATH_CONFIG(), device));
-            CleanOpenVPNConfig(Path.Combine(PATH_CONFIG_AUTO(), device));
+            CleanOpenVPNConfig(Path.Combine(PATH_CONFIG(), id));
+            CleanOpenVPNConfig(Path.Combine(PATH_CONFIG_AUTO(), id));
         }
 
-        public static void CleanOpenVPNConfig(String device)
+        public static void CleanOpenVPNConfig(String basePath)
         {
-            String fileta = string.Format("{0}_ta.crt", device);
-            String fileca = string.Format("{0}_ca.crt", device);
-            String filecrt = string.Format("{0}.crt", device);
-            String filekey = string.Format("{0}.key", device);
-            String fileauth = string.Format("{0}.auth", device);
-            String fileovpn = string.Format("{0}.ovpn", device);
+            String fileta = string.Format("{0}_ta.crt", basePath);
+            String fileca = string.Format("{0}_ca.crt", basePath);
+            String filecrt = string.Format("{0}.crt", basePath);
+            String filekey = string.Format("{0}.key", basePath);
+            String fileauth = string.Format("{0}.auth", basePath);
+            String fileovpn = string.Format("{0}.ovpn", basePath);
 
             if (File.Exists(fileta))
             {

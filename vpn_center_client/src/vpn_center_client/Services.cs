@@ -17,7 +17,7 @@ namespace vpn_center_client
 	/// </summary>
 	public class Services : Form
 	{
-		private Device _connect_devices = null;
+		private Device _connect_device = null;
 		private Dictionary<string, string> _connect = null;
 
 		private IContainer components = null;
@@ -69,7 +69,7 @@ namespace vpn_center_client
 		{
 			try
 			{
-				_connect = VPNBox.Connect(_connect_devices.id);
+				_connect = VPNBox.Connect(_connect_device.id);
 			}
 			catch (Exception ex)
 			{
@@ -89,7 +89,7 @@ namespace vpn_center_client
 				{
 					// The configuration is written before the start, so the service starts with the
 					// new settings.
-					PTP.SaveServiceConfigAuto(_connect_devices, _connect);
+					PTP.SaveServiceConfigAuto(_connect_device, _connect);
 					OpenVPNBase.StartService();
 					HelperDialog.InfoDialog(Properties.Resources.SERVIZIO_INSTALLATO);
 				}
@@ -176,7 +176,7 @@ namespace vpn_center_client
 				OpenVPNBase.ChangeServiceStartMode();
 				OpenVPNBase.StopService();
 
-				this._connect_devices = new Device() { id = "SINGLE-LAN", tag = "SINGLE-LAN" };
+				this._connect_device = new Device() { id = "SINGLE-LAN", tag = "SINGLE-LAN" };
 				Worker worker = new Worker(new DoWorkEventHandler(this.worker_connect_DoWork), null, new RunWorkerCompletedEventHandler(this.worker_connect_RunWorkerCompleted), false);
 				worker.Run(null);
 			}
